@@ -197,7 +197,7 @@ namespace BravaRio
         {
             var body = __instance.GetComponent<RoR2.CharacterBody>();
             if (!body || body.baseNameToken != "OBBEVAN_NAME") return true;
-            foreach (var machine in body.GetComponents<EntityStates.EntityStateMachine>())
+            foreach (var machine in body.GetComponents<RoR2.EntityStateMachine>())
             {
                 if (machine.customName != "Body") continue;
                 if ((machine.state is SpreeState) || ((machine.state as BikeLaunchState)?.CanAct == false)) { __result = false; return false; }
@@ -215,7 +215,7 @@ namespace BravaRio
             var body = __instance.GetComponent<RoR2.CharacterBody>();
             if (!body || body.baseNameToken != "OBBEVAN_NAME") return;
             if (__instance != body.skillLocator.primary && __instance != body.skillLocator.secondary) return;
-            foreach (var machine in body.GetComponents<EntityStates.EntityStateMachine>())
+            foreach (var machine in body.GetComponents<RoR2.EntityStateMachine>())
                 if (machine.customName == "Body" && (machine.state as BikeLaunchState)?.CanAct == true) machine.SetNextStateToMain();
         }
     }

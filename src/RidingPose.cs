@@ -158,7 +158,7 @@ namespace BravaRio
                     spreePrepare = OriginalAnimation.Load(Path.Combine(assets, "00000001A780.owanimclip"));
                     spreeFire = OriginalAnimation.Load(Path.Combine(assets, "00000001A953.owanimclip"));
                 }
-                if (spree.Phase == SpreePhase.Prepare)
+                if (spree.Phase == SpreePhase.Ready)
                 {
                     if (spreeIdle == null) spreeIdle = OriginalAnimation.Load(Path.Combine(Plugin.Assets, "animations/00000001A8AF.owanimclip"));
                     spreeIdle.Sample(upperMap, Mathf.Min(spree.PhaseAge, spreeIdle.Duration), 1f, false);

@@ -1,0 +1,36 @@
+using System;
+using System.IO;
+using StandIn;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Obbevan.Tests
+{
+    /// <summary>The plug-in started once through the stand-in loader, as the example starts it; tests then start runs in it.</summary>
+    static class Host
+    {
+        static Game game;
+        public static string PluginPath => Path.Combine(AppContext.BaseDirectory, "Obbevan.dll");
+        public static string ConfigFolder => Path.Combine(AppContext.BaseDirectory, "BepInEx", "config");
+
+        public static Game Game => game ??= Game.Start(PluginPath, ConfigFolder);
+
+        /// <summary>Destroys the shared plug-in, so a test can load its own; the next test starts a fresh one.</summary>
+        public static void Stop()
+        {
+            if (game?.Plugin) UnityEngine.Object.DestroyImmediate(game.Plugin.gameObject);
+            game = null;
+        }
+
+        /// <summary>A fresh run with the skin given.</summary>
+        public static Game Run(int skin = 0)
+        {
+            var g = Game;
+            g.Select(skin);
+            g.StartRun();
+            g.Wait(0.1f);
+            return g;
+        }
+    }
+}
