@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using StandIn;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -22,6 +23,9 @@ namespace Obbevan.Tests
             if (game?.Plugin) UnityEngine.Object.DestroyImmediate(game.Plugin.gameObject);
             game = null;
         }
+
+        public static void Near(Vector3 expected, Vector3 actual, float tolerance = 0.05f) =>
+            Assert.True((expected - actual).magnitude <= tolerance, $"expected {expected}, got {actual}");
 
         /// <summary>A fresh run with the skin given.</summary>
         public static Game Run(int skin = 0)
