@@ -147,9 +147,9 @@ namespace BravaRio {
       System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
       int start = TextureLoads;
       foreach (SkinnedMeshRenderer renderer in model.renderers) {
-        // Renderer names are assumed to hold a part number from character 9 on; any other name
+        // Renderer names are assumed to hold a part number after "ObbevanPart"; any other name
         // throws.
-        int part = int.Parse(renderer.name.Substring(9));
+        int part = int.Parse(renderer.name.Substring("ObbevanPart".Length));
         string file;
         switch (part) {
           case 10: file = stage == 0 ? "00000007BE63.png" : "00000007B046.png"; break;
@@ -214,7 +214,7 @@ namespace BravaRio {
     void PrepareBands() {
       bands = new JudgeTransitionBands();
       foreach (SkinnedMeshRenderer renderer in model.renderers) {
-        int part = int.Parse(renderer.name.Substring(9));
+        int part = int.Parse(renderer.name.Substring("ObbevanPart".Length));
         bool body = part == 8;
         string oldFile = body ? "judge-body-form-0.png" : part == 10 ? "00000007BE63.png" : model.weapons.Contains(renderer) ? "00000007A6A8.png" : null;
         if (oldFile == null) continue;

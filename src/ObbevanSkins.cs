@@ -185,9 +185,9 @@ namespace BravaRio
             {
                 // Parts numbered 20 and up exist only in outfit 7's variant; each becomes an
                 // overlay layer on a base part: 20 on 8, 21 on 5, the rest on 12.
-                foreach (var source in activeVariant.renderers.Where(r => int.Parse(r.name.Substring(9)) >= 20))
+                foreach (var source in activeVariant.renderers.Where(r => int.Parse(r.name.Substring("ObbevanPart".Length)) >= 20))
                 {
-                    int part = int.Parse(source.name.Substring(9));
+                    int part = int.Parse(source.name.Substring("ObbevanPart".Length));
                     var target = model.renderers.First(r => r.name == "ObbevanPart" + (part == 20 ? 8 : part == 21 ? 5 : 12));
                     var layer = SurfaceEnergy.Overlay(target, source.sharedMaterial, "JudgeLayer" + part);
                     layer.sharedMesh = source.sharedMesh;

@@ -37,7 +37,7 @@ namespace UnityEngine.UI
         public int VertexCount { get; private set; }
         public int TriangleCount { get; private set; }
         public int Rebuilds { get; private set; }
-        internal UIVertex[] Vertices { get; private set; } = new UIVertex[0];
+        public UIVertex[] Vertices { get; private set; } = new UIVertex[0];
 
         public void SetVerticesDirty() => dirty.Add(this);
         protected virtual void OnPopulateMesh(VertexHelper vh) => vh.Clear();

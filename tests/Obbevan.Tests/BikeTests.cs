@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Obbevan.Tests
 {
-    public class BikeTests
+    public class BikeTests : HostTest
     {
         static EntityStateMachine Body(CharacterBody body) => body.GetComponents<EntityStateMachine>().First(m => m.customName == "Body");
         static BikeFlight Bike() => Object.FindObjectsOfType<BikeFlight>().Single();

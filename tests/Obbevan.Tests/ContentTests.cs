@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Obbevan.Tests
 {
-    public class ContentTests
+    public class ContentTests : HostTest
     {
         static void Skill(GenericSkill skill, Type state, float cooldown, string machine, bool press)
         {

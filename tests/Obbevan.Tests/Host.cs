@@ -8,6 +8,13 @@ using Xunit;
 
 namespace Obbevan.Tests
 {
+    /// <summary>Fails a test when a behaviour threw during it (the loop logs such exceptions and goes on, as the engine does).</summary>
+    public abstract class HostTest : IDisposable
+    {
+        protected HostTest() => Engine.Errors.Clear();
+        public void Dispose() => Assert.Empty(Engine.Errors);
+    }
+
     /// <summary>The plug-in started once through the stand-in loader, as the example starts it; tests then start runs in it.</summary>
     static class Host
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Obbevan.Tests
 {
-    public class SpecialTests
+    public class SpecialTests : HostTest
     {
         static EntityStateMachine Machine(CharacterBody body, string name) => body.GetComponents<EntityStateMachine>().First(m => m.customName == name);
 

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Obbevan.Tests
 {
-    public class StartTests
+    public class StartTests : HostTest
     {
         [Fact]
         public void LoaderStartsThePluginAndDestroyingItUndoesEverything()

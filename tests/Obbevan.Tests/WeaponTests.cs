@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Obbevan.Tests
 {
-    public class WeaponTests
+    public class WeaponTests : HostTest
     {
         internal static List<DamageReport> Record(Action act)
         {
