@@ -402,7 +402,7 @@ namespace RoR2
             };
             var set = ScriptableObject.CreateInstance<ItemDisplayRuleSet>();
             set.name = "idrsCommando";
-            set.keyAssetRuleGroups = new[] { Group("IncreasePrimaryDamage", "Head"), Group("SecondarySkillMagazine", "GunR", "GunL"), Group("Hoof", "CalfL") };
+            set.keyAssetRuleGroups = new[] { Group("IncreasePrimaryDamage", "Head"), Group("SecondarySkillMagazine", "GunR", "GunL"), Group("Hoof", "ThighR", "ThighL", "CalfL") };
             return set;
         }
 
