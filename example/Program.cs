@@ -12,7 +12,9 @@ static class Program
 {
     static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
     static Game game;
-    static int soundsSeen;
+    static int soundsSeen, mixesSeen;
+    // The mixer counts the voices it starts; the host reads the count to report them.
+    static readonly System.Reflection.FieldInfo MixerStarts = typeof(OriginalSoundMixer).GetField("Starts", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
 
     static int Main()
     {
@@ -78,14 +80,17 @@ static class Program
         var hud = player.GetComponent<CombatHud>();
         var sounds = Util.PlayedSounds.Skip(soundsSeen).ToArray();
         soundsSeen = Util.PlayedSounds.Count;
+        int mixes = (int)MixerStarts.GetValue(null);
+        int mixed = mixes - mixesSeen;
+        mixesSeen = mixes;
         var health = player.healthComponent;
         var combat = player.GetComponent<CombatController>();
         return string.Format(Invariant,
-            "t={0:0.00} body={1} weapon={2} pos={3} hp={4:0.#}/{5:0.#} barrier={6:0.#} special={7} cd={8:0.0} equipment={9} credit={10} stage={11} enemies=[{12}] hud={13} shots={14} sounds=[{15}] mixer={16}",
+            "t={0:0.00} body={1} weapon={2} pos={3} hp={4:0.#}/{5:0.#} barrier={6:0.#} special={7} cd={8:0.0} equipment={9} credit={10} stage={11} enemies=[{12}] hud={13} shots={14} sounds=[{15}] mixed={16}",
             Time.time, State("Body"), State("Weapon"), player.footPosition, health.health, health.fullHealth, health.barrier,
             special.stock, special.cooldownRemaining, equipment ? equipment.name : "none",
             player.GetBuffCount(Plugin.UltimateCredit), player.GetBuffCount(JudgeSkinReaction.KillGlow), enemies,
             overlay && overlay.gameObject.activeSelf ? hud.StatusText : "-", combat ? combat.shotsFired : 0,
-            string.Join(" ", sounds), OriginalSoundMixer.SubmittedAudioBuffers);
+            string.Join(" ", sounds), mixed);
     }
 }

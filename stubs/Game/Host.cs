@@ -70,9 +70,10 @@ namespace StandIn
         PlayerInput Input => Player.GetComponent<PlayerInput>();
 
         /// <summary>Loads the plug-in from its DLL with the config folder given, loads content and raises onLoad.</summary>
-        public static Game Start(string pluginPath, string configFolder)
+        public static Game Start(string pluginPath, string configFolder, System.Action beforeContent = null)
         {
             var game = new Game { Plugin = Chainloader.Load(pluginPath, configFolder) };
+            beforeContent?.Invoke();
             ContentManager.LoadContent();
             return game;
         }
@@ -169,12 +170,13 @@ namespace StandIn
         public void Press(Button button) => Input.held.Add(button);
         public void Release(Button button) => Input.held.Remove(button);
 
-        /// <summary>Pressed on the first frame, held, released at the end.</summary>
+        /// <summary>Pressed on the first frame, held, released at the end: one more frame lets the game see the release.</summary>
         public void Hold(Button button, float seconds)
         {
             Press(button);
             Wait(seconds);
             Release(button);
+            Engine.Step(Frame);
         }
 
         public void Wait(float seconds) => Engine.Run(seconds, Frame);

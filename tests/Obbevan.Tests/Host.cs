@@ -24,6 +24,13 @@ namespace Obbevan.Tests
 
         public static Game Game => game ??= Game.Start(PluginPath, ConfigFolder);
 
+        /// <summary>A fresh plug-in, with something done between its start and the content load.</summary>
+        public static Game Start(Action beforeContent)
+        {
+            Stop();
+            return game = Game.Start(PluginPath, ConfigFolder, beforeContent);
+        }
+
         /// <summary>Destroys the shared plug-in, so a test can load its own; the next test starts a fresh one.</summary>
         public static void Stop()
         {

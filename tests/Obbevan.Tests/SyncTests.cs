@@ -39,8 +39,10 @@ namespace Obbevan.Tests
             EntityState Body() => machines[0].state;
             EntityState Weapon() => machines[1].state;
 
-            game.Hold(Button.Primary, 0.8f);
+            game.Press(Button.Primary);
+            game.Wait(0.8f);
             Assert.True(RoundTrip<KiraBurst>(Weapon()).FiringLeft);
+            game.Release(Button.Primary);
             game.Wait(0.04f);
             game.Hold(Button.Secondary, 0.5f);
             game.Wait(0.04f);
