@@ -26,8 +26,6 @@ namespace StandIn
         public static float FixedTime => (float)fixedTime;
         public static float FrameDelta { get; private set; }
         public static bool InFixedStep { get; private set; }
-        /// <summary>Raised after each fixed step's FixedUpdate messages, for the host's own per-tick work.</summary>
-        public static event Action AfterFixedStep;
 
         public static IEnumerable<GameObject> Objects => objects.Where(o => o).ToArray();
         internal static IEnumerable<MonoBehaviour> Behaviours => behaviours.Where(b => b).ToArray();
@@ -158,11 +156,7 @@ namespace StandIn
             {
                 fixedTime += Time.fixedDeltaTime;
                 InFixedStep = true;
-                try
-                {
-                    Broadcast("FixedUpdate");
-                    try { AfterFixedStep?.Invoke(); } catch (Exception e) { Report(e); }
-                }
+                try { Broadcast("FixedUpdate"); }
                 finally { InFixedStep = false; }
                 RunStarts();
             }

@@ -62,16 +62,13 @@ namespace UnityEngine
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public bool HasProperty(string property) => shader && shader.Declares(property);
         public void SetFloat(string property, float value) => values[property] = value;
-        public float GetFloat(string property) => values.TryGetValue(property, out var v) && v is float f ? f : 0f;
         public void SetColor(string property, Color value) => values[property] = value;
         public Color GetColor(string property) => values.TryGetValue(property, out var v) && v is Color c ? c : Color.white;
         public void SetTexture(string property, Texture value) => values[property] = value;
         public Texture GetTexture(string property) => values.TryGetValue(property, out var v) ? v as Texture : null;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string value) => tags[tag] = value;
-        public string GetTag(string tag, bool searchFallbacks) => tags.TryGetValue(tag, out var v) ? v : "";
     }
 
     public class Texture : Object
@@ -98,7 +95,6 @@ namespace UnityEngine
             }
         }
         internal void Resize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; }
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
         public Color[] GetPixels() => (Color[])pixels.Clone();
         public Color32[] GetPixels32() => pixels.Select(c => (Color32)c).ToArray();
@@ -209,8 +205,6 @@ namespace UnityEngine
         public void SetFloat(string property, float value) => values[property] = value;
         public void SetColor(string property, Color value) => values[property] = value;
         public Texture GetTexture(string property) => values.TryGetValue(property, out var v) ? v as Texture : null;
-        public Color GetColor(string property) => values.TryGetValue(property, out var v) && v is Color c ? c : Color.clear;
-        public bool isEmpty => values.Count == 0;
         public void Clear() => values.Clear();
     }
 
@@ -381,10 +375,9 @@ namespace UnityEngine
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
         public ColorBySpeedModule colorBySpeed => new ColorBySpeedModule(this);
-        public bool isPlaying { get; private set; }
         /// <summary>Live particles: those emitted whose lifetime has not run out.</summary>
         public int particleCount { get { particles.RemoveAll(end => end <= Time.time); return particles.Count; } }
-        public void Play() => isPlaying = true;
+        public void Play() { }
         public void Clear() => particles.Clear();
         public void Emit(EmitParams emitParams, int count)
         {

@@ -36,7 +36,6 @@ namespace UnityEngine.UI
         /// <summary>The mesh of the last rebuild.</summary>
         public int VertexCount { get; private set; }
         public int TriangleCount { get; private set; }
-        public int Rebuilds { get; private set; }
         public UIVertex[] Vertices { get; private set; } = new UIVertex[0];
 
         public void SetVerticesDirty() => dirty.Add(this);
@@ -55,7 +54,6 @@ namespace UnityEngine.UI
                 graphic.Vertices = vh.Vertices;
                 graphic.VertexCount = vh.currentVertCount;
                 graphic.TriangleCount = vh.currentIndexCount / 3;
-                graphic.Rebuilds++;
             }
             dirty.RemoveWhere(g => !g);
         }

@@ -138,7 +138,6 @@ namespace RoR2
         {
             public bool down, wasDown;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             public void PushState(bool value) { wasDown = down; down = value; }
         }
         public Vector3 moveVector;

@@ -64,13 +64,8 @@ namespace RoR2
     public sealed class ModelSkinController : MonoBehaviour
     {
         public SkinDef[] skins = new SkinDef[0];
-        public int currentSkinIndex = -1;
         public event Action<int> onSkinApplied;
-        public void ApplySkin(int skinIndex)
-        {
-            currentSkinIndex = skinIndex;
-            onSkinApplied?.Invoke(skinIndex);
-        }
+        public void ApplySkin(int skinIndex) => onSkinApplied?.Invoke(skinIndex);
     }
 
     /// <summary>Shows the body's renderers with their default materials and hangs item displays on the child locator's children.</summary>

@@ -14,19 +14,15 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+        public BepInPlugin(string guid, string name, string version) { GUID = guid; }
         public string GUID { get; }
-        public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
         [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public BepInDependency(string guid, DependencyFlags flags) { DependencyGUID = guid; Flags = flags; }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
+        public BepInDependency(string guid, DependencyFlags flags) { }
     }
 
     public sealed class PluginInfo
@@ -98,16 +94,13 @@ namespace BepInEx.Configuration
         readonly ConfigFile file;
         readonly Func<T, T> clamp;
         T value;
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, string description, Func<T, T> clamp)
+        internal ConfigEntry(ConfigFile file, T defaultValue, Func<T, T> clamp)
         {
             this.file = file; this.clamp = clamp;
-            Section = section; Key = key; DefaultValue = defaultValue; Description = description;
+            DefaultValue = defaultValue;
             value = clamp(defaultValue);
         }
-        public string Section { get; }
-        public string Key { get; }
         public T DefaultValue { get; }
-        public string Description { get; }
         public T Value
         {
             get => value;
@@ -149,7 +142,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
         {
             Func<T, T> clamp = v => description.AcceptableValues == null ? v : (T)description.AcceptableValues.Clamp(v);
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, description.Description, clamp);
+            var entry = new ConfigEntry<T>(this, defaultValue, clamp);
             if (stored.TryGetValue((section, key), out var text)) entry.Parse(text);
             entries.Add((section, key, description.Description, () => entry.Text));
             Save();

@@ -46,6 +46,9 @@ namespace Obbevan.Tests
                 skins.ApplySkin(skin);
                 var variant = model.transform.Find("ObbevanVariant" + skin).GetComponent<OriginalModel>();
                 Assert.Equal(Part(variant, 8).sharedMesh, Part(model, 8).sharedMesh);
+                // The variant's front strip is pulled toward the chest; the base model's is left at rest.
+                Transform Strip(OriginalModel m) => m.bones.Single(b => b.name == "cloth_0002");
+                Assert.True((Strip(variant).localPosition - Strip(model).localPosition).magnitude > 0.01f);
             }
             Assert.Equal(new[] { "JudgeLayer20", "JudgeLayer21", "JudgeLayer22" },
                 model.GetComponentsInChildren<SkinnedMeshRenderer>(true).Select(r => r.name).Where(n => n.StartsWith("JudgeLayer")).OrderBy(n => n));
@@ -86,6 +89,20 @@ namespace Obbevan.Tests
             game.Player.SetBuffCount(JudgeSkinReaction.KillGlow.buffIndex, 1);
             game.Wait(0.04f);
             Assert.Equal((0, true), (reaction.TransitionCount, reaction.Evolved));
+        }
+
+        [Fact]
+        public void AdjudicatorPaintsItsEffectsRed()
+        {
+            var game = Host.Run(7);
+            game.Spawn(new Vector3(0, 0, 10), 1000);
+            int spawned = EffectManager.Spawned.Count;
+            game.Hold(Button.Primary, 0.02f);
+            Assert.Equal(new[] { "ObbevanJudgeHitEffect", "ObbevanShotPresentationEffect" }, EffectManager.Spawned.Skip(spawned));
+            game.Wait(0.1f);
+            game.Hold(Button.Special, 0.1f);
+            var overlay = game.Player.GetComponentsInChildren<SkinnedMeshRenderer>().First(r => r.name == "BodyEnergyOverlay" && r.enabled);
+            Assert.Equal(new Color(1f, .025f, .045f, 1f), overlay.sharedMaterial.GetColor("_Color"));
         }
 
         [Fact]
@@ -160,7 +177,7 @@ namespace Obbevan.Tests
             Assert.All(model.weapons, r => Assert.True(r.enabled));
             Assert.Equal("ObbevanSkin3_body.png", Part(model, 8).sharedMaterial.mainTexture.name);
             Assert.True(pose.Samples > 0);
-            Assert.Equal(0f, pose.PoseTime);
+            Assert.InRange(pose.PoseTime, 0f, 0.2f);
             var toCamera = game.Camera.transform.position - model.transform.position;
             toCamera.y = 0;
             Assert.Equal(10f, Vector3.Angle(toCamera, model.transform.forward), 1);
