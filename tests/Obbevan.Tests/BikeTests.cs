@@ -9,7 +9,7 @@ namespace Obbevan.Tests
 {
     public class BikeTests : HostTest
     {
-        static EntityStateMachine Body(CharacterBody body) => body.GetComponents<EntityStateMachine>().First(m => m.customName == "Body");
+        static EntityStateMachine Body(CharacterBody body) => Host.Machine(body, "Body");
         static BikeFlight Bike() => Object.FindObjectsOfType<BikeFlight>().Single();
         static int Shown(Component part, string name) => part.GetComponentsInChildren<Renderer>().Count(r => r.name.StartsWith(name) && r.enabled);
 
@@ -40,7 +40,7 @@ namespace Obbevan.Tests
             Assert.Equal(0.8f, bike.transform.position.y, 2);
             Assert.NotNull(bike.GetComponent<TrailRenderer>());
             Assert.Equal(4, Shown(bike, "CachedBike"));
-            var hits = WeaponTests.Record(() => { while (bike) game.Wait(0.02f); game.Wait(0.04f); });
+            var hits = Host.Record(() => { while (bike) game.Wait(0.02f); game.Wait(0.04f); });
 
             Assert.Contains(Object.FindObjectsOfType<ObbevanExplosionVfx>(), e => e.transform.Find("ExplosionRay"));
             Assert.DoesNotContain(hits, h => h.victim == health);
@@ -56,7 +56,7 @@ namespace Obbevan.Tests
             var game = Host.Run();
             var enemy = game.Spawn(new Vector3(0, 0, 20), 5000);
             enemy.GetComponentInChildren<BoxCollider>().size = new Vector3(3, 2, 40);
-            var hits = WeaponTests.Record(() => game.Hold(Button.Equipment, 1.2f));
+            var hits = Host.Record(() => game.Hold(Button.Equipment, 1.2f));
             Assert.Equal(3, hits.Count(h => h.victimBody == enemy));
             Assert.All(hits, h => Assert.Equal(14f, h.damageDealt));
             Assert.Equal(1, game.Player.GetComponentsInChildren<TrailRenderer>().Count(t => t.name == "BikeAirWake0" && t.emitting));
@@ -157,6 +157,22 @@ namespace Obbevan.Tests
             Assert.False(pickup);
             var second = new EquipmentLocation { slot = 1 };
             Assert.Equal(EquipmentCatalog.FindEquipmentIndex("Fruit"), inventory.GetEquipmentIndex(ref second));
+        }
+
+        [Fact]
+        public void SkillsWaitUntilTheLaunchCanAct()
+        {
+            var game = Host.Run();
+            game.Hold(Button.Equipment, 0.3f);
+            game.Hold(Button.Primary, 0.02f);
+            Assert.IsType<BikeLaunchState>(Body(game.Player).state);
+            game.Hold(Button.Secondary, 0.02f);
+            Assert.IsType<EntityStates.Idle>(Host.Machine(game.Player, "Weapon").state);
+            game.Wait(0.1f);
+            game.Press(Button.Primary);
+            game.Wait(0.04f);
+            Assert.IsType<KiraBurst>(Host.Machine(game.Player, "Weapon").state);
+            Assert.IsType<EntityStates.CharacterMain>(Body(game.Player).state);
         }
 
         [Fact]

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using StandIn;
 using UnityEngine;
@@ -36,6 +38,19 @@ namespace Obbevan.Tests
         {
             if (game?.Plugin) UnityEngine.Object.DestroyImmediate(game.Plugin.gameObject);
             game = null;
+        }
+
+        public static RoR2.EntityStateMachine Machine(RoR2.CharacterBody body, string name) =>
+            body.GetComponents<RoR2.EntityStateMachine>().First(m => m.customName == name);
+
+        /// <summary>The damage reports the game raises while the action runs.</summary>
+        public static List<RoR2.DamageReport> Record(Action act)
+        {
+            var reports = new List<RoR2.DamageReport>();
+            void Add(RoR2.DamageReport r) => reports.Add(r);
+            RoR2.GlobalEventManager.onServerDamageDealt += Add;
+            try { act(); } finally { RoR2.GlobalEventManager.onServerDamageDealt -= Add; }
+            return reports;
         }
 
         public static void Near(Vector3 expected, Vector3 actual, float tolerance = 0.05f) =>

@@ -9,8 +9,6 @@ namespace Obbevan.Tests
 {
     public class SpecialTests : HostTest
     {
-        static EntityStateMachine Machine(CharacterBody body, string name) => body.GetComponents<EntityStateMachine>().First(m => m.customName == name);
-
         [Fact]
         public void EvadeDashesEightMetresAlongTheMoveInputAndGrantsBarrier()
         {
@@ -19,10 +17,10 @@ namespace Obbevan.Tests
             game.Press(Button.Utility);
             game.Wait(0.02f);
             game.Move(Vector3.zero);
-            Assert.IsType<EvadeState>(Machine(game.Player, "Body").state);
+            Assert.IsType<EvadeState>(Host.Machine(game.Player, "Body").state);
             Assert.Equal(0.3f * 110f, game.Player.healthComponent.barrier);
             game.Wait(0.5f);
-            Assert.IsType<EntityStates.CharacterMain>(Machine(game.Player, "Body").state);
+            Assert.IsType<EntityStates.CharacterMain>(Host.Machine(game.Player, "Body").state);
             Host.Near(new Vector3(8, 0, 0), game.Player.footPosition);
         }
 
@@ -46,7 +44,7 @@ namespace Obbevan.Tests
             game.Wall(new Vector3(0, 2, -5), new Vector3(6, 4, 1));
             game.Wall(new Vector3(0, 2, 15), new Vector3(10, 4, 1));
             var special = game.Player.skillLocator.special;
-            var body = Machine(game.Player, "Body");
+            var body = Host.Machine(game.Player, "Body");
 
             game.Hold(Button.Special, 0.1f);
             Assert.IsType<SpreeState>(body.state);
@@ -60,12 +58,12 @@ namespace Obbevan.Tests
             Assert.Equal(SpreePhase.Burst, ((SpreeState)body.state).Phase);
             game.Wait(0.3f);
             Assert.Equal(5000f, near.healthComponent.health);
-            var hits = WeaponTests.Record(() => game.Wait(1.2f));
+            var hits = Host.Record(() => game.Wait(1.2f));
             Assert.Equal(16, hits.Count);
             Assert.All(hits, h => Assert.Equal((28f, 0.5f), (h.damageDealt, h.damageInfo.procCoefficient)));
             Assert.Equal((5000f - 8 * 28, 5000f - 8 * 28, 5000f, 5000f),
                 (near.healthComponent.health, side.healthComponent.health, hidden.healthComponent.health, far.healthComponent.health));
-            Assert.IsType<EntityStates.Idle>(Machine(game.Player, "Weapon").state);
+            Assert.IsType<EntityStates.Idle>(Host.Machine(game.Player, "Weapon").state);
 
             float before = game.Player.healthComponent.health;
             game.Hurt(100);
@@ -93,9 +91,9 @@ namespace Obbevan.Tests
             var game = Host.Run();
             game.Hold(Button.Special, 0.1f);
             game.Wait(7.8f);
-            Assert.IsType<SpreeState>(Machine(game.Player, "Body").state);
+            Assert.IsType<SpreeState>(Host.Machine(game.Player, "Body").state);
             game.Wait(0.2f);
-            Assert.IsType<EntityStates.CharacterMain>(Machine(game.Player, "Body").state);
+            Assert.IsType<EntityStates.CharacterMain>(Host.Machine(game.Player, "Body").state);
         }
 
         [Fact]
@@ -117,7 +115,7 @@ namespace Obbevan.Tests
             game.Wait(0.2f);
             Assert.Equal(0f, motor.gravityScale);
             game.Wait(8f);
-            Assert.IsType<EntityStates.CharacterMain>(Machine(game.Player, "Body").state);
+            Assert.IsType<EntityStates.CharacterMain>(Host.Machine(game.Player, "Body").state);
             Assert.Equal(1f, motor.gravityScale);
         }
     }

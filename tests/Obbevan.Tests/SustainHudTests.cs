@@ -115,6 +115,12 @@ namespace Obbevan.Tests
             run.gameObject.SetActive(true);
             game.Wait(0.1f);
             Assert.True(Overlay(game).activeSelf);
+            game.Hud.targetBodyObject = null;
+            game.Wait(0.04f);
+            Assert.Null(Overlay(game));
+            game.Hud.targetBodyObject = game.Player.gameObject;
+            game.Wait(0.04f);
+            Assert.True(Overlay(game).activeSelf);
             game.Hurt(1000);
             game.Wait(0.1f);
             Assert.False(Overlay(game).activeSelf);

@@ -12,16 +12,6 @@ namespace Obbevan.Tests
 {
     public class WeaponTests : HostTest
     {
-        internal static List<DamageReport> Record(Action act)
-        {
-            var reports = new List<DamageReport>();
-            void Add(DamageReport r) => reports.Add(r);
-            GlobalEventManager.onServerDamageDealt += Add;
-            try { act(); } finally { GlobalEventManager.onServerDamageDealt -= Add; }
-            return reports;
-        }
-
-        static EntityStateMachine Machine(CharacterBody body, string name) => body.GetComponents<EntityStateMachine>().First(m => m.customName == name);
         static Transform Bone(CharacterBody body, string name) => body.GetComponentInChildren<OriginalModel>().bones.First(b => b.name == name);
 
         [Fact]
@@ -32,7 +22,7 @@ namespace Obbevan.Tests
             var combat = game.Player.GetComponent<CombatController>();
 
             game.Press(Button.Primary);
-            var hits = Record(() => game.Wait(1f));
+            var hits = Host.Record(() => game.Wait(1f));
 
             Assert.Equal(5, combat.shotsFired);
             Assert.Equal((3, 2), (combat.rightMuzzleShots, combat.leftMuzzleShots));
@@ -45,7 +35,7 @@ namespace Obbevan.Tests
 
             game.Release(Button.Primary);
             game.Wait(0.3f);
-            Assert.IsType<EntityStates.Idle>(Machine(game.Player, "Weapon").state);
+            Assert.IsType<EntityStates.Idle>(Host.Machine(game.Player, "Weapon").state);
             Assert.Equal(5, combat.shotsFired);
         }
 
@@ -69,7 +59,7 @@ namespace Obbevan.Tests
             Assert.Equal(4, game.Player.GetComponentsInChildren<SkinnedMeshRenderer>().Count(r => r.name == "ExecutionGunGlow" && r.enabled));
             game.Wait(0.15f);
             game.Release(Button.Secondary);
-            var hits = Record(() => game.Wait(0.6f));
+            var hits = Host.Record(() => game.Wait(0.6f));
 
             Assert.Equal(13, combat.shotsFired);
             Assert.Equal(13, hits.Count);
@@ -93,7 +83,7 @@ namespace Obbevan.Tests
             var game = Host.Run();
             game.Press(Button.Secondary);
             game.Wait(1.49f);
-            Assert.False(((ExecutionVolley)Machine(game.Player, "Weapon").state).Fired);
+            Assert.False(((ExecutionVolley)Host.Machine(game.Player, "Weapon").state).Fired);
             game.Wait(0.6f);
             Assert.Equal(13, game.Player.GetComponent<CombatController>().shotsFired);
         }
