@@ -173,7 +173,6 @@ namespace UnityEngine
         public int[] triangles { get => (int[])triangleArray.Clone(); set => triangleArray = (int[])value.Clone(); }
         public BoneWeight[] boneWeights { get => (BoneWeight[])weightArray.Clone(); set => weightArray = (BoneWeight[])value.Clone(); }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])bindposeArray.Clone(); set => bindposeArray = (Matrix4x4[])value.Clone(); }
-        public int vertexCount => vertexArray.Length;
         public Bounds bounds { get; private set; }
         public void Clear()
         {

@@ -34,9 +34,9 @@ namespace UnityEngine.UI
         public bool raycastTarget = true;
         public RectTransform rectTransform => (RectTransform)transform;
         /// <summary>The mesh of the last rebuild.</summary>
-        public int VertexCount { get; private set; }
-        public int TriangleCount { get; private set; }
         public UIVertex[] Vertices { get; private set; } = new UIVertex[0];
+        public int VertexCount => Vertices.Length;
+        public int TriangleCount { get; private set; }
 
         public void SetVerticesDirty() => dirty.Add(this);
         protected virtual void OnPopulateMesh(VertexHelper vh) => vh.Clear();
@@ -52,7 +52,6 @@ namespace UnityEngine.UI
                 var vh = new VertexHelper();
                 graphic.OnPopulateMesh(vh);
                 graphic.Vertices = vh.Vertices;
-                graphic.VertexCount = vh.currentVertCount;
                 graphic.TriangleCount = vh.currentIndexCount / 3;
             }
             dirty.RemoveWhere(g => !g);
