@@ -13,7 +13,7 @@ namespace StandIn
 {
     public enum Button { Primary, Secondary, Utility, Special, Equipment, Jump }
 
-    /// <summary>The local player's controls: pushed into the body's input bank every fixed step, starting skills and equipment.</summary>
+    /// <summary>The local player's controls: pushed into the body's input bank every fixed step while the body lives, starting skills and equipment.</summary>
     [DefaultExecutionOrder(-1000)]
     public sealed class PlayerInput : MonoBehaviour
     {
@@ -23,6 +23,7 @@ namespace StandIn
         void FixedUpdate()
         {
             var body = GetComponent<CharacterBody>();
+            if (!body.healthComponent.alive) return;
             var bank = body.inputBank;
             bank.aimDirection = aim;
             bank.moveVector = move;
@@ -96,9 +97,11 @@ namespace StandIn
         /// <summary>The select screen: the survivor's display as the mannequin in the skin, and the loadout's skin row.</summary>
         public void Select(int skin, string survivor = "Obbevan")
         {
+            var def = Survivor(survivor);
+            var skins = def.bodyPrefab.GetComponent<ModelLocator>().modelTransform.GetComponent<ModelSkinController>().skins.Length;
+            if (skin < 0 || skin >= skins) throw new System.ArgumentException($"{survivor} has no skin {skin}; its skins are 0-{skins - 1}");
             NewScene();
             SelectedSkin = skin;
-            var def = Survivor(survivor);
             var loadout = new Loadout();
             loadout.bodyLoadoutManager.SetSkinIndex(BodyCatalog.FindBodyIndex(def.bodyPrefab.name), (uint)skin);
             Mannequin = new GameObject("SurvivorMannequinSlot").AddComponent<SurvivorMannequinSlotController>();
