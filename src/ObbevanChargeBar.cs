@@ -6,8 +6,9 @@ public sealed class ObbevanChargeBar:MaskableGraphic{
 public float Progress{get;private set;}
 public void SetProgress(float value){
 value=Mathf.Clamp01(value);
-// The 0.001 threshold avoids rebuilding the mesh every frame for tiny changes.
-if(Mathf.Abs(Progress-value)>.001f){Progress=value;SetVerticesDirty();}
+// The 0.001 threshold avoids rebuilding the mesh every frame for tiny changes; reaching zero
+// always applies, so an empty bar draws no fill.
+if(Mathf.Abs(Progress-value)>.001f||value==0f&&Progress>0f){Progress=value;SetVerticesDirty();}
 }
 void Box(VertexHelper vh,float x,float y,float w,float h,Color c){
 int v=vh.currentVertCount;

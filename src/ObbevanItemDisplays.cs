@@ -94,10 +94,10 @@ namespace BravaRio
                         }
                         BoundAnchors++;
                     }
-                    // A rule is re-targeted only if its anchor exists; if bone lookup failed, it
-                    // keeps its original child name.
-                    if (!target.FindChild(prefix)) continue;
+                    // A rule is re-targeted only if its anchor and reference bone exist; if bone
+                    // lookup failed, it keeps its original child name.
                     var commandoBone = source.FindChild(rule.childName);
+                    if (!target.FindChild(prefix) || !commandoBone) continue;
                     var localRotation = Quaternion.Inverse(commando.rotation) * commandoBone.rotation;
                     // The offset is scaled in the reference bone's model-space frame so the
                     // vertical squash applies along the model's up axis. Example: a head offset

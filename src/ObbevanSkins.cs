@@ -141,7 +141,8 @@ namespace BravaRio
             reaction.Select(skin);
             activeVariant = null;
             activeBraids = null;
-            foreach (var extra in extras) if (extra) Destroy(extra.gameObject);
+            // Layers other than 20 own the material made for them, so it goes with the layer.
+            foreach (var extra in extras) if (extra) { if (extra.name != "JudgeLayer20") Destroy(extra.sharedMaterial); Destroy(extra.gameObject); }
             extras.Clear();
             if (skin >= 5)
             {

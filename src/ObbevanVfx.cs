@@ -410,7 +410,6 @@ namespace BravaRio
             // Arc width, brightness and speed grow with charge, reaching their maximum at
             // LaunchCharge 1.
             var strength = charging ? ride.LaunchCharge : 0f;
-            if (bikeEnergy) { bikeEnergy.Clear(); }
             for (var i = 0; i < arcs.Length; ++i)
             {
                 var arc = arcs[i]; var glow = bikeGlow[i]; arc.enabled = glow.enabled = charging && ring;

@@ -22,7 +22,8 @@ namespace BravaRio {
       path = Path.GetFullPath(path);
       if (!textures.TryGetValue(path, out Texture2D t)) {
         t = new Texture2D(2, 2, TextureFormat.RGBA32, true);
-        ImageConversion.LoadImage(t, File.ReadAllBytes(path));
+        if (!ImageConversion.LoadImage(t, File.ReadAllBytes(path)))
+          throw new InvalidDataException("Invalid texture " + path);
         t.name = Path.GetFileName(path);
         textures.Add(path, t);
       }
@@ -37,7 +38,12 @@ namespace BravaRio {
       if (skin == 7 && judgeBikeMeshes.Count == 0) {
         var scratch = new GameObject("JudgeBikeCacheBuilder");
         scratch.SetActive(false);
-        Load(scratch.transform, Path.Combine(Plugin.Assets, "skins/7"), bikeMaterials[0].shader);
+        var judge = Load(scratch.transform, Path.Combine(Plugin.Assets, "skins/7"), bikeMaterials[0].shader);
+        // Only the baked bike meshes and the bike materials are kept; the rest of the scratch load goes.
+        foreach (var renderer in judge.renderers) {
+          Destroy(renderer.sharedMesh);
+          if (!judge.bike.Contains(renderer)) Destroy(renderer.sharedMaterial);
+        }
         Destroy(scratch);
       }
       // Both mesh and material lists are filled in step, so index i names the same part in each.
@@ -79,9 +85,9 @@ namespace BravaRio {
     internal static void ConfigureDecal(Material material, string directory) {
       if (material.mainTexture is not Texture2D atlas || !atlas)
         throw new InvalidDataException("Missing motorcycle decal atlas");
-      // Each atlas gets its alpha rewritten only once; HashSet.Add returns false on repeats, so a
-      // shared atlas is not reprocessed.
-      if (coveredAtlases.Add(atlas)) {
+      // Each atlas gets its alpha rewritten only once; it is marked covered only after the mask is
+      // applied, so a shared atlas is not reprocessed and a failed one is tried again.
+      if (!coveredAtlases.Contains(atlas)) {
         var coverage = new Texture2D(2, 2, TextureFormat.RGBA32, false, true);
         try {
           ImageConversion.LoadImage(coverage,
@@ -95,6 +101,7 @@ namespace BravaRio {
           for (int i = 0; i < colors.Length; i++) colors[i].a = masks[i].r;
           atlas.SetPixels32(colors);
           atlas.Apply(true, false);
+          coveredAtlases.Add(atlas);
         } finally {
           Destroy(coverage);
         }
@@ -124,7 +131,7 @@ namespace BravaRio {
       root.transform.SetParent(parent, false);
       var model = root.AddComponent<OriginalModel>();
       using (var reader = new BinaryReader(
-        File.OpenRead(Path.Combine(assetDirectory, "Obbevan.shmesh")))) {
+        File.OpenRead(Path.Combine(assetDirectory, "Obbevan.shmesh")))) try {
         // The first four bytes must match this little-endian magic tag, or the file is rejected
         // before any counts are trusted.
         if (reader.ReadUInt32() != 0x314D4853u) throw new InvalidDataException("Invalid Obbevan model");
@@ -213,6 +220,10 @@ namespace BravaRio {
         // keeping a partial model.
         if (reader.BaseStream.Position != reader.BaseStream.Length)
           throw new InvalidDataException("Trailing model data");
+      } catch {
+        // A failed load takes its partly built root with it.
+        Destroy(root);
+        throw;
       }
       // The bike is baked once from the first load and reused by every later AttachBike call.
       if (bikeMeshes.Count == 0)

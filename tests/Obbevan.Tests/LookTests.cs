@@ -59,6 +59,25 @@ namespace Obbevan.Tests
         }
 
         [Fact]
+        public void ItemRulesKeepAChildTheReferenceLacks()
+        {
+            var reference = LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/CommandoBody").GetComponent<ModelLocator>().modelTransform;
+            var locator = reference.GetComponent<ChildLocator>();
+            var set = reference.GetComponent<CharacterModel>().itemDisplayRuleSet;
+            var (pairs, groups) = (locator.transformPairs, set.keyAssetRuleGroups);
+            // Two items name the head, which the reference skeleton no longer has.
+            locator.transformPairs = pairs.Where(p => p.name != "Head").ToArray();
+            set.keyAssetRuleGroups = groups.Append(groups[0]).ToArray();
+            try
+            {
+                var character = Host.Run().Player.modelLocator.modelTransform.GetComponent<CharacterModel>();
+                var rules = character.itemDisplayRuleSet.keyAssetRuleGroups.SelectMany(g => g.displayRuleGroup.rules).Select(r => r.childName);
+                Assert.Equal(new[] { "Head", "Head" }, rules.Where(n => !n.StartsWith("ObbevanItem_")));
+            }
+            finally { (locator.transformPairs, set.keyAssetRuleGroups) = (pairs, groups); }
+        }
+
+        [Fact]
         public void AdjudicatorStageSweepsIntoTheEvolvedLook()
         {
             var game = Host.Run(7);
