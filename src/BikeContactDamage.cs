@@ -38,7 +38,7 @@ namespace BravaRio {
             if (!riding) { previous = feet; riding = true; }
             // The capsule spans last tick's feet to this tick's, so a fast bike cannot skip past
             // an enemy between ticks.
-            foreach (var collider in Physics.OverlapCapsule(previous, feet, 1.6f, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide)) {
+            foreach (var collider in Physics.OverlapCapsule(previous, feet, BikeBalance.ContactRadius, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide)) {
                 var hurtBox = collider.GetComponent<HurtBox>();
                 if (!hurtBox || !hurtBox.healthComponent || !hurtBox.healthComponent.alive) continue;
                 var health = hurtBox.healthComponent;
@@ -57,8 +57,8 @@ namespace BravaRio {
                 // behind walls take no damage.
                 if (Physics.Linecast(startPoint, contact, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) continue;
                 // One hit per enemy every 0.5 s; several hurtboxes of one enemy share this entry.
-                nextHits[health] = Time.fixedTime + 0.5f;
-                var info = new DamageInfo { attacker = gameObject, inflictor = gameObject, damage = body.damage * 1f, position = contact, procCoefficient = 0.5f, crit = body.RollCrit(), force = Vector3.zero };
+                nextHits[health] = Time.fixedTime + BikeBalance.ContactInterval;
+                var info = new DamageInfo { attacker = gameObject, inflictor = gameObject, damage = body.damage * BikeBalance.ContactDamage, position = contact, procCoefficient = 0.5f, crit = body.RollCrit(), force = Vector3.zero };
                 health.TakeDamage(info);
                 // Raised by hand because TakeDamage alone does not run on-hit item effects.
                 GlobalEventManager.instance.OnHitEnemy(info, health.gameObject);

@@ -24,7 +24,7 @@ namespace BravaRio {
             // Returning false skips TakeDamage, so falls while riding do no damage at all.
             if (riding && (ulong)(damageInfo.damageType & DamageType.FallDamage) != 0) return false;
             // 30% off: a 100 damage hit lands as 70.
-            if (riding || gun) damageInfo.damage *= 1f - 0.3f;
+            if (riding || gun) damageInfo.damage *= BikeBalance.DamageMultiplier;
             return true;
         }
 

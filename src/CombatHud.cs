@@ -119,7 +119,7 @@ namespace BravaRio
             float cooldown = spree != null
                 ? Mathf.Max(0f, spree.Remaining - spree.PhaseAge)
                 : joyride != null
-                    ? joyride.Charging ? Mathf.Max(0f, 1.5f - joyride.ChargeAge)
+                    ? joyride.Charging ? Mathf.Max(0f, JoyrideState.MaxAirChargeDuration - joyride.ChargeAge)
                                        : Mathf.Max(0f, 6f - joyride.Elapsed)
                     : Mathf.Max(0f, 1.5f - special.ChargeAge);
             // Each branch uses the same duration as the matching countdown above, so the ring runs

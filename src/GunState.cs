@@ -189,7 +189,7 @@ namespace BravaRio
             {
                 searchOrigin = origin,
                 searchDirection = Vector3.forward,
-                maxDistanceFilter = 18f,
+                maxDistanceFilter = SpreeState.SearchRadius,
                 maxAngleFilter = 180f,
                 filterByLoS = false,
                 teamMaskFilter = TeamMask.GetEnemyTeams(characterBody.teamComponent.teamIndex),
@@ -208,9 +208,9 @@ namespace BravaRio
                 if (shotTargets.Contains(result.healthComponent)) continue;
                 Vector3 target = result.transform.position;
                 Vector3 offset = target - origin;
-                // 324 is 18², matching the search radius. It is rechecked against the transform
-                // position, which the search itself does not measure.
-                if (offset.sqrMagnitude > 324f) continue;
+                // The search radius is rechecked against the transform position, which the search
+                // itself does not measure.
+                if (offset.sqrMagnitude > SpreeState.SearchRadius * SpreeState.SearchRadius) continue;
                 // The search skips line of sight, so the world linecast is what keeps enemies
                 // behind walls from being hit.
                 if (Physics.Linecast(origin, target, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) continue;
@@ -250,9 +250,9 @@ namespace BravaRio
                     maxDistance = distance + 0.1f,
                     radius = 0f,
                     bulletCount = 1,
-                    damage = damageStat * 2f,
+                    damage = damageStat * SpreeState.PulseDamageCoefficient,
                     force = 3f,
-                    procCoefficient = 0.5f,
+                    procCoefficient = SpreeState.PulseProcCoefficient,
                     isCrit = RollCrit(),
                     falloffModel = BulletAttack.FalloffModel.None,
                     hitMask = LayerIndex.CommonMasks.bullet,

@@ -80,7 +80,7 @@ namespace BravaRio
         public override void OnEnter()
         {
             base.OnEnter();
-            if (NetworkServer.active && !charging && healthComponent && healthComponent.alive) healthComponent.Heal(characterBody.maxHealth * 0.05f, default(ProcChainMask));
+            if (NetworkServer.active && !charging && healthComponent && healthComponent.alive) healthComponent.Heal(characterBody.maxHealth * ObbevanSustain.MountHealFraction, default(ProcChainMask));
             input = GetComponent<BikeInput>(); input.releaseRequested = false;
             chargeSoundOwner = GetHashCode();
             // Each owner key is separate, so StopOwner on one sound never cuts another: the XOR
@@ -384,7 +384,7 @@ namespace BravaRio
             if (exploded) return; exploded = true; Explosions++;
             Debug.Log("OBBEVAN BIKE explosion id=" + GetInstanceID() + " count=" + Explosions + " age=" + age + " position=" + transform.position + " attacker=" + (attacker ? attacker.name : "null"));
             // Damage is 8 times the scaled owner damage over 10 units, falling off linearly.
-            new BlastAttack { attacker = attacker, inflictor = gameObject, teamIndex = team, position = transform.position, radius = 10f, baseDamage = damage*8f, baseForce = 600f, procCoefficient = 1f, crit = false, falloffModel = BlastAttack.FalloffModel.Linear, attackerFiltering = AttackerFiltering.NeverHitSelf }.Fire();
+            new BlastAttack { attacker = attacker, inflictor = gameObject, teamIndex = team, position = transform.position, radius = BikeBalance.ExplosionRadius, baseDamage = damage*8f, baseForce = 600f, procCoefficient = 1f, crit = false, falloffModel = BlastAttack.FalloffModel.Linear, attackerFiltering = AttackerFiltering.NeverHitSelf }.Fire();
             GameObject effect = ObbevanVfx.Explosion;
             // genericUInt passes the skin index to the effect.
             if (effect) RoR2.EffectManager.SpawnEffect(effect, new EffectData { origin = transform.position, scale = 1.6666666f, genericUInt = (uint)skinIndex }, true);

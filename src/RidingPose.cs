@@ -167,8 +167,8 @@ namespace BravaRio
                 if (spree.Phase == SpreePhase.Rush) { spreeRush.Sample(map, spree.RushAnimationTime, 1f, false); CurrentPose = spree.RushFiring ? "spree-rush-fire" : "spree-rush"; return; }
                 // The first half second of the burst phase plays the windup, after which the fire
                 // clip starts from its own zero.
-                if (spree.PhaseAge < 0.5f) { spreePrepare.Sample(map, spree.PhaseAge, 1f, false); CurrentPose = "spree-windup"; }
-                else { spreeFire.Sample(map, spree.PhaseAge - 0.5f, 1f, false); CurrentPose = "spree-burst"; }
+                if (spree.PhaseAge < SpreeState.BurstWindup) { spreePrepare.Sample(map, spree.PhaseAge, 1f, false); CurrentPose = "spree-windup"; }
+                else { spreeFire.Sample(map, spree.PhaseAge - SpreeState.BurstWindup, 1f, false); CurrentPose = "spree-burst"; }
                 return;
             }
             var upper = upperMap;
