@@ -16,8 +16,7 @@ return AccessTools.Method(AccessTools.Inner(typeof(LoadoutPanelController),"Row"
 static void Postfix(object __result,BodyIndex bodyIndex){
 // Only Obbevan's row is changed, and a null result from the original is left alone.
 if(bodyIndex!=BodyCatalog.FindBodyIndex("ObbevanBody") || __result==null)return;
-object transformValue=AccessTools.Field(__result.GetType(),"buttonContainerTransform").GetValue(__result);
-RectTransform container=transformValue as RectTransform;
+RectTransform container=AccessTools.Field(__result.GetType(),"buttonContainerTransform").GetValue(__result) as RectTransform;
 // The check keeps a second component off a row that is built again.
 if(container && !container.GetComponent<CompactSkinRow>()){
 var row=container.gameObject.AddComponent<CompactSkinRow>();

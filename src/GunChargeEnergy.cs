@@ -23,7 +23,7 @@ glow=new Material(ObbevanVfx.TrailMaterial){mainTexture=Texture2D.whiteTexture,n
 }
 void LateUpdate(){
 // Waits until the model exists, then binds overlays, muzzle bones and lines once.
-if(!bound){var body=GetComponent<CharacterBody>();if(!body.modelLocator||!body.modelLocator.modelTransform)return;
+if(!bound){if(!body.modelLocator||!body.modelLocator.modelTransform)return;
 model=body.modelLocator.modelTransform.GetComponentInChildren<OriginalModel>();if(!model)return;
 foreach(var weaponRenderer in model.weapons)skins.Add(SurfaceEnergy.Overlay(weaponRenderer,glow,"ExecutionGunGlow"));
 for(int g=0;g<2;g++){string boneName=g==0?"bone_0931":"bone_0932";

@@ -159,8 +159,7 @@ namespace BravaRio
         {
             if (!isAuthority) return;
             var origin = characterBody.corePosition;
-            var aim = GetAimRay().direction;
-            var forward = aim.normalized;
+            var forward = GetAimRay().direction.normalized;
             // Crossing with a seed near parallel to the aim gives a near-zero vector. Above 0.98
             // vertical the seed switches to world forward to keep the basis valid.
             Vector3 seed = Mathf.Abs(forward.y) > 0.98f ? Vector3.forward : Vector3.up;
@@ -175,11 +174,10 @@ namespace BravaRio
                 // shallow cone rather than a flat disc.
                 var direction = (right * Mathf.Cos(angle) + up * Mathf.Sin(angle) + forward * 0.18f).normalized;
                 float castLength = 18f;
-                Vector3 end;
                 // These spoke traces are visual only and stop at world geometry or 18 units. Odd
                 // spokes use the left hand, and only the first two get a muzzle flash.
                 ShotPresentation.Send(gameObject, origin,
-                    end = Physics.Raycast(origin, direction, out var pulseGround, castLength, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)
+                    Physics.Raycast(origin, direction, out var pulseGround, castLength, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)
                         ? pulseGround.point : origin + direction * castLength,
                     (i & 1) != 0, i < 2, true);
             }
@@ -322,8 +320,7 @@ namespace BravaRio
             base.FixedUpdate();
             // The pose timer scales with attack speed, floored at 0.1 so a very low stat still
             // lets the pose progress.
-            float speed = Time.fixedDeltaTime * Mathf.Max(0.1f, attackSpeedStat);
-            poseClock += speed;
+            poseClock += Time.fixedDeltaTime * Mathf.Max(0.1f, attackSpeedStat);
             // Releasing the primary ends the burst at once, before another shot can fire this
             // tick.
             if (isAuthority && !inputBank.skill1.down) { outer.SetNextStateToMain(); return; }

@@ -335,7 +335,7 @@ namespace BravaRio {
       }
       HashSet<ulong> removedEdges = new HashSet<ulong>();
       if (body) {
-        int[] removedTriangles = JudgeFormsSource().triangles;
+        int[] removedTriangles = JudgeForms.Source.triangles;
         // Edge keys are read from the triangles of JudgeForms.Source, so this marking only lines
         // up when the body mesh being split shares that index order.
         foreach (int triangle in removed) removedEdges.Add(Key(removedTriangles, triangle * 3));
@@ -390,9 +390,6 @@ namespace BravaRio {
         result.Add(new Piece { mesh = piece, height = ((band.Key % 24 + .5f) * 1.92f / 24f), ribbon = band.Key >= 24 });
       }
       return result;
-    }
-    static Mesh JudgeFormsSource() {
-      return JudgeForms.Source;
     }
     /// <summary>
     /// Packs the low 16 bits of a triangle's three indices into one key, so triangles match only

@@ -121,7 +121,7 @@ namespace BravaRio
 
             // Aiming almost straight up or down leaves no horizontal aim, so the current heading
             // is used instead.
-            Ray ray = GetAimRay(); Vector3 aim = ray.direction; aim.y = 0f; if (aim.sqrMagnitude < 0.01f) aim = forward; aim.Normalize();
+            Vector3 aim = GetAimRay().direction; aim.y = 0f; if (aim.sqrMagnitude < 0.01f) aim = forward; aim.Normalize();
             // steer is the stick along the rider's right side. Pulling back harder than 0.25
             // against the aim brakes.
             Vector3 input = inputBank.moveVector; float steer = Mathf.Clamp(Vector3.Dot(input, Vector3.Cross(Vector3.up, aim)), -1f, 1f);

@@ -86,7 +86,7 @@ namespace BravaRio {
                     pending -= credit / 100f;
                 }
 
-                if ((bool)machine && machine.state is JoyrideState) {
+                if (machine && machine.state is JoyrideState) {
                     healClock += Time.fixedDeltaTime;
                     // Healing is paid in batches of at least half a second. Because it scales by
                     // the time that actually passed, the rate stays 2% of max health per second.

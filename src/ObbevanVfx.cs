@@ -394,11 +394,10 @@ namespace BravaRio
             var charging = ride != null && ride.Charging;
             if (!model) { model = ResolveModel(); }
             if (!bikeRoot && model) { bikeRoot = System.Array.Find(model.bones, b => b.name == "bone_3F1D"); }
-            var ring = bikeRoot;
-            if (ring && !bikeEnergy)
+            if (bikeRoot && !bikeEnergy)
             {
                 // Charge energy parented to the bike bone, using the blast's cloud material.
-                bikeEnergy = Make(ring, "BikeChargeEnergy", 48);
+                bikeEnergy = Make(bikeRoot, "BikeChargeEnergy", 48);
                 // Local simulation keeps the energy attached to the moving bike instead of
                 // trailing behind in world space.
                 var main = bikeEnergy.main; main.simulationSpace = ParticleSystemSimulationSpace.Local;
@@ -412,7 +411,7 @@ namespace BravaRio
             var strength = charging ? ride.LaunchCharge : 0f;
             for (var i = 0; i < arcs.Length; ++i)
             {
-                var arc = arcs[i]; var glow = bikeGlow[i]; arc.enabled = glow.enabled = charging && ring;
+                var arc = arcs[i]; var glow = bikeGlow[i]; arc.enabled = glow.enabled = charging && bikeRoot;
                 if (!arc.enabled) { continue; }
                 // Reshape rate rises from 5 per second with no charge to 10 per second at full
                 // charge, when LaunchCharge is 1.
@@ -438,7 +437,7 @@ namespace BravaRio
                     var local = new Vector3((i % 2 == 0 ? 1 : -1) * (.18f + noise), (i % 3 - 1) * .13f + noise, t * 1.7f);
                     // Points are built in the bone's space, so the arcs follow the bike's rotation
                     // and position.
-                    var world = ring.TransformPoint(local); arc.SetPosition(p, world); glow.SetPosition(p, world);
+                    var world = bikeRoot.TransformPoint(local); arc.SetPosition(p, world); glow.SetPosition(p, world);
                 }
             }
         }

@@ -171,27 +171,26 @@ namespace BravaRio
                 else { spreeFire.Sample(map, spree.PhaseAge - SpreeState.BurstWindup, 1f, false); CurrentPose = "spree-burst"; }
                 return;
             }
-            var upper = upperMap;
-            if (weaponMachine.state is KiraBurst punch) { gunAim.Sample(upper, 0f, 1f, false); var recoil = punch.FiringLeft ? recoilB : recoilA; recoil.Sample(upper, punch.PoseProgress * recoil.Duration, 1f, true); CurrentPose = punch.FiringLeft ? "fire-left" : "fire-right"; return; }
+            if (weaponMachine.state is KiraBurst punch) { gunAim.Sample(upperMap, 0f, 1f, false); var recoil = punch.FiringLeft ? recoilB : recoilA; recoil.Sample(upperMap, punch.PoseProgress * recoil.Duration, 1f, true); CurrentPose = punch.FiringLeft ? "fire-left" : "fire-right"; return; }
             if (weaponMachine.state is ExecutionVolley execution)
             {
-                gunAim.Sample(upper, 0f, 1f, false);
+                gunAim.Sample(upperMap, 0f, 1f, false);
                 if (execution.Fired)
                 {
                     if (executionRecoil == null) executionRecoil = OriginalAnimation.Load(Path.Combine(Plugin.Assets, "animations/00000001A9D6.owanimclip"));
                     // Recoil weight stays 1 until a release age of 0.32 and then falls to 0 over
                     // 0.12 s, e.g. at 0.38 the weight is 0.5.
                     float recovery = 1f - Mathf.Clamp01((execution.ReleaseAge - 0.32f) / 0.12f);
-                    executionRecoil.Sample(upper, execution.ReleaseAge, recovery, true);
+                    executionRecoil.Sample(upperMap, execution.ReleaseAge, recovery, true);
                     CurrentPose = "execution-release"; return;
                 }
                 if (chargeStart == null) { chargeStart = OriginalAnimation.Load(Path.Combine(Plugin.Assets, "animations/00000001A83B.owanimclip")); chargeLoop = OriginalAnimation.Load(Path.Combine(Plugin.Assets, "animations/00000001A839.owanimclip")); }
                 float charge = execution.ChargeAge;
                 // Fades in over the first 0.12 s of charge while the loop wraps on its own length.
-                chargeLoop.Sample(upper, charge % chargeLoop.Duration, Mathf.Clamp01(charge / 0.12f), false);
+                chargeLoop.Sample(upperMap, charge % chargeLoop.Duration, Mathf.Clamp01(charge / 0.12f), false);
                 CurrentPose = evade != null ? "evade-execution-charge" : "execution-charge"; return;
             }
-            if (weaponMachine.state is GunState) { gunAim.Sample(upper, 0f, 1f, false); CurrentPose = "aim"; return; }
+            if (weaponMachine.state is GunState) { gunAim.Sample(upperMap, 0f, 1f, false); CurrentPose = "aim"; return; }
             CurrentPose = JumpPhase != "grounded" ? JumpPhase : moveBlend > 0.1f ? sprint ? "sprint" : "walk" : "idle";
         }
 

@@ -241,10 +241,9 @@ public sealed class SpreeGroundSigil : MonoBehaviour
 		Vector2[] coordinates = new Vector2[17 * 17];
 		bool[] valid = new bool[17 * 17];
 		RaycastHit hit;
-		LayerIndex worldLayer = LayerIndex.world;
 		// The foot probe starts 0.2 above the feet and reaches 1.1 down; when it misses, the sigil
 		// lies flat just below the feet and no per-vertex raycasts are made.
-		bool onWorld = Physics.Raycast(body.footPosition + Vector3.up * .2f, Vector3.down, out hit, 1.1f, worldLayer.mask, QueryTriggerInteraction.Ignore);
+		bool onWorld = Physics.Raycast(body.footPosition + Vector3.up * .2f, Vector3.down, out hit, 1.1f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
 		Vector3 center = onWorld ? hit.point : body.footPosition - Vector3.up * .08f;
 		if (!surface)
 		{
@@ -297,10 +296,9 @@ public sealed class SpreeGroundSigil : MonoBehaviour
 				Vector3 point = center + back * ((coordinates[index].x - .5f) * 4.8f) + facing * ((coordinates[index].y - .5f) * 4.8f);
 				if (!onWorld) { vertices[index] = point; valid[index] = true; continue; }
 				RaycastHit surfaceHit;
-				LayerIndex worldLayer2 = LayerIndex.world;
 				// Vertices over steep surfaces (normal.y at most 0.35) or with no hit stay
 				// invalid, and any quad touching them is dropped.
-				if (Physics.Raycast(point + Vector3.up * 3f, Vector3.down, out surfaceHit, 6f, worldLayer2.mask, QueryTriggerInteraction.Ignore) && surfaceHit.normal.y > .35f)
+				if (Physics.Raycast(point + Vector3.up * 3f, Vector3.down, out surfaceHit, 6f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) && surfaceHit.normal.y > .35f)
 				{
 					vertices[index] = surfaceHit.point + surfaceHit.normal * .035f; valid[index] = true;
 				}
@@ -326,8 +324,7 @@ public sealed class SpreeGroundSigil : MonoBehaviour
 				if (onWorld)
 				{
 					RaycastHit surfaceHit;
-					LayerIndex worldLayer3 = LayerIndex.world;
-					if (Physics.Raycast(point + Vector3.up * 3f, Vector3.down, out surfaceHit, 6f, worldLayer3.mask, QueryTriggerInteraction.Ignore)) point = surfaceHit.point + surfaceHit.normal * .04f;
+					if (Physics.Raycast(point + Vector3.up * 3f, Vector3.down, out surfaceHit, 6f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) point = surfaceHit.point + surfaceHit.normal * .04f;
 				}
 				flourishes[i].SetPosition(p, point);
 			}
