@@ -89,7 +89,7 @@ static class Program
             "t={0:0.00} body={1} weapon={2} pos={3} hp={4:0.#}/{5:0.#} barrier={6:0.#} special={7} cd={8:0.0} equipment={9} credit={10} stage={11} enemies=[{12}] hud={13} shots={14} sounds=[{15}] mixed={16}",
             Time.time, State("Body"), State("Weapon"), player.footPosition, health.health, health.fullHealth, health.barrier,
             special.stock, special.cooldownRemaining, equipment ? equipment.name : "none",
-            player.GetBuffCount(Plugin.UltimateCredit), player.GetBuffCount(JudgeSkinReaction.KillGlow), enemies,
+            player.GetBuffCount(Plugin.UltimateCredit), player.GetBuffCount(JudgeSkinReaction.EvolutionStage), enemies,
             overlay && overlay.gameObject.activeSelf ? hud.StatusText : "-", combat ? combat.shotsFired : 0,
             string.Join(" ", sounds), mixed);
     }

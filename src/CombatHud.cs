@@ -100,11 +100,11 @@ namespace BravaRio
             if (!body || !combat) return;
             var spree = bodyMachine ? bodyMachine.state as SpreeState : null;
             var joyride = bodyMachine ? bodyMachine.state as JoyrideState : null;
-            var special = weaponMachine ? weaponMachine.state as ExecutionVolley : null;
-            // The special counts only while it is still charging. Once fired, the overlay drops
+            var execution = weaponMachine ? weaponMachine.state as ExecutionVolley : null;
+            // The execution counts only while it is still charging. Once fired, the overlay drops
             // it.
-            bool push = special is { Fired: false };
-            bool show = Visible && (spree != null || joyride != null || push);
+            bool executionCharging = execution is { Fired: false };
+            bool show = Visible && (spree != null || joyride != null || executionCharging);
             if (!root
                 && show) Build();
             if (!root) return;
@@ -114,14 +114,14 @@ namespace BravaRio
             root.SetActive(show);
             if (!show) return;
             DrawCount++;
-            // When neither spree nor joyride is active, show implies push, so special is non-null
-            // here.
+            // When neither spree nor joyride is active, show implies executionCharging, so execution
+            // is non-null here.
             float cooldown = spree != null
                 ? Mathf.Max(0f, spree.Remaining - spree.PhaseAge)
                 : joyride != null
                     ? joyride.Charging ? Mathf.Max(0f, JoyrideState.MaxAirChargeDuration - joyride.ChargeAge)
                                        : Mathf.Max(0f, 6f - joyride.Elapsed)
-                    : Mathf.Max(0f, 1.5f - special.ChargeAge);
+                    : Mathf.Max(0f, 1.5f - execution.ChargeAge);
             // Each branch uses the same duration as the matching countdown above, so the ring runs
             // from 1 to 0.
             float full = spree != null ? 8f
@@ -132,7 +132,7 @@ namespace BravaRio
             ring.SetProgress(value, spree != null);
             timer.text = cooldown.ToString("0.0") + "s";
             StatusText = timer.text;
-            bool charging = joyride is { Charging: true } || push;
+            bool charging = joyride is { Charging: true } || executionCharging;
             charge.gameObject.SetActive(charging);
             charge.SetProgress(joyride != null ? joyride.LaunchCharge : combat.charge);
             stocks.rectTransform.anchoredPosition = new Vector2(0f, -63f);

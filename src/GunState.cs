@@ -374,14 +374,14 @@ namespace BravaRio
             var v = Vector3.Cross(dir, u).normalized;
             // Spread shrinks from 0.13 at no charge to 0.012 at full. For example, ring 3 at
             // charge 0 is offset 0.39 along each axis before normalizing.
-            float q = Mathf.Lerp(0.13f, 0.012f, controller.charge);
+            float spread = Mathf.Lerp(0.13f, 0.012f, controller.charge);
             rays[0] = dir;
             int slot = 1;
             for (int ring = 1; ring <= 3; ring++)
                 for (int a = -1; a <= 1; a += 2)
                     for (int b = -1; b <= 1; b += 2)
                     {
-                        rays[slot] = (dir + q * ring * (a * u + b * v)).normalized;
+                        rays[slot] = (dir + spread * ring * (a * u + b * v)).normalized;
                         // Offsets where a and b have opposite signs go to the left hand, splitting
                         // each ring two per side.
                         hands[slot++] = a * b < 0;

@@ -17,7 +17,7 @@ namespace BravaRio {
   /// </summary>
   [DefaultExecutionOrder(12020)]
   public sealed class JudgeSkinReaction : MonoBehaviour {
-    public static BuffDef KillGlow;
+    public static BuffDef EvolutionStage;
     public const float TransitionDuration = 1f;
     static readonly Dictionary<string, Texture2D> maps = new Dictionary<string, Texture2D>();
     static readonly string[] files = { "judge-body-form-0.png", "judge-body-form-1.png", "00000007BE63.png", "00000007B046.png", "00000007A6A8.png", "00000007AAF4.png", "00000007A693.png", "00000007B048.png" };
@@ -124,7 +124,7 @@ namespace BravaRio {
       // Fewer kills than the setting (at least 1) give stage 0; stage 1 sets a single buff stack
       // that the clients read.
       int stage = kills < Mathf.Max(1, Plugin.JudgeStageOneKills.Value) ? 0 : 1;
-      body.SetBuffCount(KillGlow.buffIndex, stage);
+      body.SetBuffCount(EvolutionStage.buffIndex, stage);
     }
 
     public static void BodyStarted(CharacterBody body) {
@@ -185,7 +185,7 @@ namespace BravaRio {
       if (!active || !model || !Ready) return;
       // The buff stack is the stage carried from the server; any count above 1 still means stage
       // 1.
-      int stage = body && KillGlow ? Mathf.Clamp(body.GetBuffCount(KillGlow), 0, 1) : 0;
+      int stage = body && EvolutionStage ? Mathf.Clamp(body.GetBuffCount(EvolutionStage), 0, 1) : 0;
       if (transition) {
         // A death during the sweep cancels it; since shown stays 0, the next frame applies stage 1
         // with no effect.
@@ -335,10 +335,10 @@ namespace BravaRio {
       }
       HashSet<ulong> removedEdges = new HashSet<ulong>();
       if (body) {
-        int[] removedTriangles = JudgeForms.Source.triangles;
+        int[] sourceTriangles = JudgeForms.Source.triangles;
         // Edge keys are read from the triangles of JudgeForms.Source, so this marking only lines
         // up when the body mesh being split shares that index order.
-        foreach (int triangle in removed) removedEdges.Add(Key(removedTriangles, triangle * 3));
+        foreach (int triangle in removed) removedEdges.Add(Key(sourceTriangles, triangle * 3));
       }
 
       Vector3[] vertices = mesh.vertices;
@@ -409,10 +409,10 @@ namespace BravaRio {
         // After 0.4 s the reveal line falls from 1.92 to -0.08 over 0.6 s; bands at or above it
         // switch to the evolved form, and the final -0.08 ensures band 0 (height 0.04) is covered
         // by age 1.
-        bool activeRibbon = age >= .4f && view.height >= revealedBottom;
+        bool revealed = age >= .4f && view.height >= revealedBottom;
         // Old ribbon pieces stay visible only above the rising top, which goes from 0.72 to 1.42
         // during the first 0.4 s.
-        bool visible = view.evolved ? activeRibbon : !activeRibbon && (!view.ribbon || view.height > evolvingTop);
+        bool visible = view.evolved ? revealed : !revealed && (!view.ribbon || view.height > evolvingTop);
         view.renderer.enabled = visible && view.source.enabled;
         view.renderer.gameObject.layer = view.source.gameObject.layer;
         if (visible) { if (view.evolved) VisibleNew++; else VisibleOld++; }

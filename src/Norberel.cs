@@ -91,7 +91,7 @@ namespace BravaRio
             if (isAuthority && !charging) { forward = GetAimRay().direction; forward.y = 0f; forward.Normalize(); }
             StartAimMode(10f);
             // Resetting the weapon machine cancels any attack in progress while mounted.
-            if (isAuthority) foreach (EntityStateMachine q in gameObject.GetComponents<EntityStateMachine>()) if (q.customName == "Weapon") q.SetNextStateToMain();
+            if (isAuthority) foreach (EntityStateMachine machine in gameObject.GetComponents<EntityStateMachine>()) if (machine.customName == "Weapon") machine.SetNextStateToMain();
         }
         Vector3 forward;
         bool charging = false;
@@ -107,8 +107,8 @@ namespace BravaRio
                 OriginalSoundMixer.StopOwner(gameObject.GetInstanceID());
                 OriginalSoundMixer.Bike(6, transform.position, gameObject.GetInstanceID(), true);
             }
-            BikeRideVfx v = GetComponent<BikeRideVfx>();
-            if (!charging && v) OriginalSoundMixer.UpdateBikeRate(gameObject.GetInstanceID(), v.VisualSpeed);
+            BikeRideVfx vfx = GetComponent<BikeRideVfx>();
+            if (!charging && vfx) OriginalSoundMixer.UpdateBikeRate(gameObject.GetInstanceID(), vfx.VisualSpeed);
             if (charging)
             {
                 chargeAge += Time.fixedDeltaTime;
@@ -124,8 +124,8 @@ namespace BravaRio
             Vector3 aim = GetAimRay().direction; aim.y = 0f; if (aim.sqrMagnitude < 0.01f) aim = forward; aim.Normalize();
             // steer is the stick along the rider's right side. Pulling back harder than 0.25
             // against the aim brakes.
-            Vector3 input = inputBank.moveVector; float steer = Mathf.Clamp(Vector3.Dot(input, Vector3.Cross(Vector3.up, aim)), -1f, 1f);
-            bool brake = Vector3.Dot(input, aim) < -0.25f;
+            Vector3 stick = inputBank.moveVector; float steer = Mathf.Clamp(Vector3.Dot(stick, Vector3.Cross(Vector3.up, aim)), -1f, 1f);
+            bool brake = Vector3.Dot(stick, aim) < -0.25f;
             // Lean moves toward ±35° at 55°/s, so a full lean from straight takes about 0.64 s.
             steeringYaw = Mathf.MoveTowards(steeringYaw, steer * 35f, SteeringDegreesPerSecond * Time.fixedDeltaTime);
             Vector3 desiredDirection = Quaternion.AngleAxis(steeringYaw, Vector3.up) * aim;
@@ -148,7 +148,7 @@ namespace BravaRio
                 // charging flag makes OnEnter skip the heal, the mount sound and the heading
                 // reset, and rideAgeOffset keeps Elapsed running from the ride's start.
                 if (!charging && !characterMotor.isGrounded && inputBank.skill1.down) outer.SetNextState(new JoyrideState { charging = true, rideAgeOffset = Elapsed, forward = forward, driveSpeed = driveSpeed, steeringYaw = steeringYaw });
-                else if ((charging && chargeAge >= MaxAirChargeDuration) || this.input.releaseRequested || (Elapsed >= 6f && !charging) || (characterMotor.isGrounded && inputBank.skill1.down) || (charging && !inputBank.skill1.down))
+                else if ((charging && chargeAge >= MaxAirChargeDuration) || input.releaseRequested || (Elapsed >= 6f && !charging) || (characterMotor.isGrounded && inputBank.skill1.down) || (charging && !inputBank.skill1.down))
                 {
                     // A grounded launch is flattened to horizontal, falling back to the ride
                     // heading when aiming straight up or down.
@@ -201,7 +201,7 @@ namespace BravaRio
         public override void FixedUpdate()
         {
             base.FixedUpdate(); if (!isAuthority) return;
-            if (CanAct) { Vector3 m = inputBank.moveVector; m.y = 0f; characterMotor.rootMotion += Vector3.ClampMagnitude(m, 1f) * moveSpeedStat * Time.fixedDeltaTime; }
+            if (CanAct) { Vector3 move = inputBank.moveVector; move.y = 0f; characterMotor.rootMotion += Vector3.ClampMagnitude(move, 1f) * moveSpeedStat * Time.fixedDeltaTime; }
             if (fixedAge >= RecoveryDuration) outer.SetNextStateToMain();
         }
         /// <summary>
@@ -284,38 +284,38 @@ namespace BravaRio
         {
             if (!NetworkServer.active || exploded) return;
             age += Time.fixedDeltaTime;
-            bool wallHit = false;
+            bool landed = false;
             float displacement = speed * Time.fixedDeltaTime;
             Vector3 stepTravel = direction * displacement;
             if (ballistic)
             {
                 flightVelocity += Physics.gravity * Time.fixedDeltaTime;
                 stepTravel = flightVelocity * Time.fixedDeltaTime;
-                float wallDistance = stepTravel.magnitude;
-                RaycastHit wallCollision = default(RaycastHit);
+                float landingDistance = stepTravel.magnitude;
+                RaycastHit landingHit = default(RaycastHit);
                 // Landing is checked only while falling, against surfaces facing upward, so walls
                 // on the way up don't stop the arc.
-                if (flightVelocity.y <= 0f && wallDistance > 0.00001f)
+                if (flightVelocity.y <= 0f && landingDistance > 0.00001f)
                 {
-                    RaycastHit[] wallHits = UnityEngine.Physics.SphereCastAll(transform.position, CollisionRadius, stepTravel.normalized, wallDistance, LayerIndex.world.mask, QueryTriggerInteraction.Ignore); foreach (RaycastHit landing in wallHits) if (landing.normal.y > 0.35f && landing.distance <= wallDistance) { wallDistance = landing.distance; wallCollision = landing; wallHit = true; }
+                    RaycastHit[] landingHits = UnityEngine.Physics.SphereCastAll(transform.position, CollisionRadius, stepTravel.normalized, landingDistance, LayerIndex.world.mask, QueryTriggerInteraction.Ignore); foreach (RaycastHit landing in landingHits) if (landing.normal.y > 0.35f && landing.distance <= landingDistance) { landingDistance = landing.distance; landingHit = landing; landed = true; }
                 }
                 // The step is cut to the contact and lifted 0.15 along the surface normal so the
                 // next overlap test does not start inside the ground.
-                if (wallHit) stepTravel = stepTravel.normalized * wallDistance + wallCollision.normal * 0.15f;
+                if (landed) stepTravel = stepTravel.normalized * landingDistance + landingHit.normal * 0.15f;
                 if (flightVelocity.sqrMagnitude > 0.01f) transform.rotation = Quaternion.LookRotation(flightVelocity.normalized);
             } Vector3 next;
-            RaycastHit hit2;
+            RaycastHit groundHit;
             // The ground probe runs from 1.5 above the next point down 3.5, covering steps of
             // about 2 either way. On a hit the bike rides at radius + 0.15 above the ground.
             // Otherwise it falls, gaining 25 per second of fall speed.
-            if (!airborne) { next = transform.position + stepTravel; Vector3 origin = next + Vector3.up * 1.5f; if (UnityEngine.Physics.Raycast(origin, Vector3.down, out hit2, 3.5f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) && hit2.normal.y > 0.35f) { next.y = hit2.point.y + CollisionRadius + 0.15f; fallSpeed = 0f; transform.rotation = Quaternion.LookRotation(Vector3.ProjectOnPlane(direction, hit2.normal).normalized, hit2.normal); } else { fallSpeed += 25f * Time.fixedDeltaTime; next.y -= fallSpeed * Time.fixedDeltaTime; } stepTravel = next - transform.position; }
+            if (!airborne) { next = transform.position + stepTravel; Vector3 origin = next + Vector3.up * 1.5f; if (UnityEngine.Physics.Raycast(origin, Vector3.down, out groundHit, 3.5f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) && groundHit.normal.y > 0.35f) { next.y = groundHit.point.y + CollisionRadius + 0.15f; fallSpeed = 0f; transform.rotation = Quaternion.LookRotation(Vector3.ProjectOnPlane(direction, groundHit.normal).normalized, groundHit.normal); } else { fallSpeed += 25f * Time.fixedDeltaTime; next.y -= fallSpeed * Time.fixedDeltaTime; } stepTravel = next - transform.position; }
             bool hit = Sweep(transform.position, stepTravel, airborne && !ballistic, team, attacker, out float distance);
             // The bike advances only up to the first contact Sweep found.
             transform.position += stepTravel.sqrMagnitude > 0.00001f ? stepTravel.normalized * distance : Vector3.zero;
             if (hit) { Explode(); return; }
             // On landing the bike becomes a ground roller and age restarts, giving it the 3 s roll
             // lifetime from touchdown.
-            if (wallHit) { ballistic = false; airborne = false; fallSpeed = 0f; age = 0f; direction = Vector3.ProjectOnPlane(direction, Vector3.up).normalized; }
+            if (landed) { ballistic = false; airborne = false; fallSpeed = 0f; age = 0f; direction = Vector3.ProjectOnPlane(direction, Vector3.up).normalized; }
             // A ballistic flight lives 8 s and any other 3 s before it explodes by itself.
             if (age >= (ballistic ? 8f : 3f)) Explode();
         }

@@ -131,16 +131,16 @@ namespace BravaRio
             Plugin.UltimateCredit.canStack = true;
             Plugin.UltimateCredit.isHidden = true;
             pack.buffDefs.Add(new[] { Plugin.UltimateCredit });
-            JudgeSkinReaction.KillGlow = ScriptableObject.CreateInstance<BuffDef>();
-            JudgeSkinReaction.KillGlow.name = "ObbevanJudgeEvolutionStage";
-            JudgeSkinReaction.KillGlow.canStack = true;
-            JudgeSkinReaction.KillGlow.isHidden = true;
-            pack.buffDefs.Add(new[] { JudgeSkinReaction.KillGlow });
-            var source2 = LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/CommandoBody");
+            JudgeSkinReaction.EvolutionStage = ScriptableObject.CreateInstance<BuffDef>();
+            JudgeSkinReaction.EvolutionStage.name = "ObbevanJudgeEvolutionStage";
+            JudgeSkinReaction.EvolutionStage.canStack = true;
+            JudgeSkinReaction.EvolutionStage.isHidden = true;
+            pack.buffDefs.Add(new[] { JudgeSkinReaction.EvolutionStage });
+            var commando = LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/CommandoBody");
             // Everything below clones this body, so loading stops here rather than building a
             // survivor with no body.
-            if (!source2) throw new InvalidOperationException("Commando source missing");
-            var body = PrefabAPI.InstantiateClone(source2, "ObbevanBody", true);
+            if (!commando) throw new InvalidOperationException("Commando source missing");
+            var body = PrefabAPI.InstantiateClone(commando, "ObbevanBody", true);
             var cb = body.GetComponent<CharacterBody>();
             cb.baseNameToken = "OBBEVAN_NAME";
             cb.subtitleNameToken = "";

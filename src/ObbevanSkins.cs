@@ -170,10 +170,10 @@ namespace BravaRio
                 int part = int.Parse(renderer.name.Substring("ObbevanPart".Length));
                 if (activeVariant)
                 {
-                    var rectangle = activeVariant.renderers.First(v => v.name == renderer.name);
-                    renderer.sharedMesh = rectangle.sharedMesh;
-                    renderer.bones = rectangle.bones;
-                    renderer.sharedMaterial = rectangle.sharedMaterial;
+                    var variantRenderer = activeVariant.renderers.First(v => v.name == renderer.name);
+                    renderer.sharedMesh = variantRenderer.sharedMesh;
+                    renderer.bones = variantRenderer.bones;
+                    renderer.sharedMaterial = variantRenderer.sharedMaterial;
                 }
                 else
                 {

@@ -10,8 +10,8 @@ namespace BravaRio
     [DefaultExecutionOrder(12010)]
     public sealed class ObbevanVfx : MonoBehaviour
     {
-        static readonly Color Pink = new Color(0.025f, 0.35f, 1f, 1f);
-        static readonly Color Violet = new Color(0.12f, 0.8f, 1f, 1f);
+        static readonly Color Blue = new Color(0.025f, 0.35f, 1f, 1f);
+        static readonly Color Cyan = new Color(0.12f, 0.8f, 1f, 1f);
         /// <summary>
         /// Entries are read in consecutive pairs as from/to bone suffixes, so the array length must
         /// stay even; 32 entries give 16 arcs, and every per-arc array is sized to half the length.
@@ -241,8 +241,8 @@ namespace BravaRio
             activationFlash.GetComponent<ParticleSystemRenderer>().sharedMaterial = flashMaterial;
             activationCloud = Make(transform, "SpreeActivationCloud", 12);
             activationCloud.GetComponent<ParticleSystemRenderer>().sharedMaterial = cloudMaterial;
-            var activationClockwiseAlpha = activationCloud.sizeOverLifetime; activationClockwiseAlpha.enabled = true;
-            activationClockwiseAlpha.size = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(new Keyframe(0,.2f), new Keyframe(.3f,1f), new Keyframe(1,1.6f)));
+            var activationCloudSize = activationCloud.sizeOverLifetime; activationCloudSize.enabled = true;
+            activationCloudSize.size = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(new Keyframe(0,.2f), new Keyframe(.3f,1f), new Keyframe(1,1.6f)));
         }
         bool cleared;
         void ClearVisuals()

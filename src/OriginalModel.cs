@@ -58,8 +58,8 @@ namespace BravaRio {
       }
       LastBikeBuildMilliseconds = clock.Elapsed.TotalMilliseconds;
     }
-    private static Vector3 V(BinaryReader r) => new(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
-    private static string S(BinaryReader r) {
+    private static Vector3 ReadVector(BinaryReader r) => new(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+    private static string ReadString(BinaryReader r) {
       int length = r.ReadInt32();
       // Lengths are capped so a corrupt prefix cannot request an unbounded read.
       if (length < 0 || length > 4096) throw new InvalidDataException("Invalid string");
@@ -108,7 +108,7 @@ namespace BravaRio {
       }
       Float(material, "_EnableCutout", 1f);
       Float(material, "_DecalLayer", 1f);
-      bool selected = false;
+      bool resolved = false;
       var shader = material.shader;
       // The keyword behind the cutout toggle is read from the shader's Toggle(...) attribute, e.g.
       // "Toggle(_CUTOUT)" yields "_CUTOUT". Setting the float alone does not switch the shader
@@ -118,10 +118,10 @@ namespace BravaRio {
         foreach (var attribute in shader.GetPropertyAttributes(i)) {
           if (!attribute.StartsWith("Toggle(") || !attribute.EndsWith(")")) continue;
           material.EnableKeyword(attribute.Substring(7, attribute.Length - 8));
-          selected = true;
+          resolved = true;
         }
       }
-      if (!selected) throw new InvalidDataException("Cutout shader toggle was not resolved");
+      if (!resolved) throw new InvalidDataException("Cutout shader toggle was not resolved");
       material.SetOverrideTag("RenderType", "TransparentCutout");
       // 2450 is Unity's AlphaTest queue, matching the TransparentCutout tag.
       material.renderQueue = 2450;
@@ -142,12 +142,12 @@ namespace BravaRio {
           throw new InvalidDataException("Invalid model count");
         model.bones = new Transform[boneCount]; var parentIndices = new int[boneCount];
         for (int i = 0; i < boneCount; i++) {
-          var bone = new GameObject(S(reader)).transform; parentIndices[i] = reader.ReadInt32();
+          var bone = new GameObject(ReadString(reader)).transform; parentIndices[i] = reader.ReadInt32();
           bone.SetParent(root.transform, false);
-          bone.localPosition = V(reader);
+          bone.localPosition = ReadVector(reader);
           bone.localRotation = new Quaternion(reader.ReadSingle(), reader.ReadSingle(),
             reader.ReadSingle(), reader.ReadSingle());
-          bone.localScale = V(reader); model.bones[i] = bone;
+          bone.localScale = ReadVector(reader); model.bones[i] = bone;
         }
         // Parenting runs as a second pass because a bone may name a parent that appears later in
         // the file; a negative index leaves the bone under the root.
@@ -164,7 +164,7 @@ namespace BravaRio {
           bindPoses[i] = model.bones[i].worldToLocalMatrix * root.transform.localToWorldMatrix;
         for (int part = 0; part < partCount; part++) {
           int id = reader.ReadInt32(), vertexCount = reader.ReadInt32(), indexCount = reader.ReadInt32();
-          string texture = S(reader);
+          string texture = ReadString(reader);
           // Unity's default 16-bit index format caps vertices at 65535; indices must come in whole
           // triangles.
           if (vertexCount < 1 || vertexCount > 65535 || indexCount < 0 || indexCount > 1000000 ||
@@ -172,8 +172,8 @@ namespace BravaRio {
           var vertices = new Vector3[vertexCount]; var normals = new Vector3[vertexCount];
           var uv = new Vector2[vertexCount]; var weights = new BoneWeight[vertexCount];
           var triangles = new int[indexCount];
-          for (int i = 0; i < vertexCount; i++) vertices[i] = V(reader);
-          for (int i = 0; i < vertexCount; i++) normals[i] = V(reader);
+          for (int i = 0; i < vertexCount; i++) vertices[i] = ReadVector(reader);
+          for (int i = 0; i < vertexCount; i++) normals[i] = ReadVector(reader);
           for (int i = 0; i < vertexCount; i++)
             uv[i] = new Vector2(reader.ReadSingle(), reader.ReadSingle());
           // Bone indices for all vertices come first, then all weights, matching the file layout
@@ -193,8 +193,8 @@ namespace BravaRio {
           var mesh = new Mesh { name = "ObbevanPart" + id, vertices = vertices, normals = normals, uv = uv,
             triangles = triangles, boneWeights = weights, bindposes = bindPoses };
           mesh.RecalculateBounds();
-          var part3d = new GameObject(mesh.name); part3d.transform.SetParent(root.transform, false);
-          var renderer = part3d.AddComponent<SkinnedMeshRenderer>(); renderer.sharedMesh = mesh;
+          var partObject = new GameObject(mesh.name); partObject.transform.SetParent(root.transform, false);
+          var renderer = partObject.AddComponent<SkinnedMeshRenderer>(); renderer.sharedMesh = mesh;
           renderer.bones = model.bones; renderer.rootBone = model.bones[0];
           // Fixed generous bounds plus offscreen updates keep the skinned parts from being culled
           // when bones move outside the mesh's rest bounds.

@@ -101,17 +101,17 @@ namespace BravaRio
             float observedSpeed = new Vector2(observedMovement.x, observedMovement.z).magnitude / Mathf.Max(Time.deltaTime, 0.001f);
             // Takes the larger of motor speed and observed speed, capping observed speed at 30 so
             // a teleport cannot spike the gait.
-            float seriousMovement = Mathf.Max(motor ? new Vector2(motor.velocity.x, motor.velocity.z).magnitude : 0f, Mathf.Min(observedSpeed, 30f));
+            float groundSpeed = Mathf.Max(motor ? new Vector2(motor.velocity.x, motor.velocity.z).magnitude : 0f, Mathf.Min(observedSpeed, 30f));
             // Reaches full weight at 2 units per second and moves toward it at most 6 per second,
             // so stopping fades out over about a sixth of a second.
-            moveBlend = Mathf.MoveTowards(moveBlend, motor && motor.isGrounded ? Mathf.Clamp01(seriousMovement / 2f) : 0f, Time.deltaTime * 6f);
+            moveBlend = Mathf.MoveTowards(moveBlend, motor && motor.isGrounded ? Mathf.Clamp01(groundSpeed / 2f) : 0f, Time.deltaTime * 6f);
             var body = machine.GetComponent<CharacterBody>();
             bool sprint = body && body.isSprinting;
             SprintGait = sprint;
             // Stride counts cycles: walking at 7 units per second gives 1.55 cycles per second;
             // speed scaling is clamped to 0.4–1.5 so slow drift still steps and fast motion does
             // not blur.
-            stride += Time.deltaTime * (sprint ? 2.2f : 1.55f) * Mathf.Clamp(seriousMovement / (sprint ? 10f : 7f), 0.4f, 1.5f);
+            stride += Time.deltaTime * (sprint ? 2.2f : 1.55f) * Mathf.Clamp(groundSpeed / (sprint ? 10f : 7f), 0.4f, 1.5f);
             ResetPose();
             foreach (var weapon in model.weapons) weapon.enabled = true;
             gunIdle.Sample(map, 0f, 1f, false);
@@ -171,7 +171,7 @@ namespace BravaRio
                 else { spreeFire.Sample(map, spree.PhaseAge - SpreeState.BurstWindup, 1f, false); CurrentPose = "spree-burst"; }
                 return;
             }
-            if (weaponMachine.state is KiraBurst punch) { gunAim.Sample(upperMap, 0f, 1f, false); var recoil = punch.FiringLeft ? recoilB : recoilA; recoil.Sample(upperMap, punch.PoseProgress * recoil.Duration, 1f, true); CurrentPose = punch.FiringLeft ? "fire-left" : "fire-right"; return; }
+            if (weaponMachine.state is KiraBurst burst) { gunAim.Sample(upperMap, 0f, 1f, false); var recoil = burst.FiringLeft ? recoilB : recoilA; recoil.Sample(upperMap, burst.PoseProgress * recoil.Duration, 1f, true); CurrentPose = burst.FiringLeft ? "fire-left" : "fire-right"; return; }
             if (weaponMachine.state is ExecutionVolley execution)
             {
                 gunAim.Sample(upperMap, 0f, 1f, false);
@@ -209,7 +209,7 @@ namespace BravaRio
             landingAge += Time.deltaTime; groundKnown = true; previousGrounded = grounded;
             float targetAir = grounded ? 0f : 1f;
             airBlend = Mathf.MoveTowards(airBlend, targetAir, Time.deltaTime * 10f);
-            float velocity = Mathf.Clamp01(motor.velocity.y / 7f);
+            float rise = Mathf.Clamp01(motor.velocity.y / 7f);
             // Half a sine over 0.24 s: bend peaks at 0.12 s after landing and ends at zero.
             float impactCurve = grounded ? Mathf.Sin(Mathf.Clamp01(landingAge / 0.24f) * Mathf.PI) : 0f;
             JumpPhase = !grounded ? motor.velocity.y > 0.5f ? "jump-rise" : "jump-fall" : landingAge < 0.24f ? "jump-land" : "grounded";
@@ -217,8 +217,8 @@ namespace BravaRio
             Vector3 swingAxis = model.transform.right;
             // Rising speed 0 to 7 blends thigh from 8° to 27° and knee from 17° to 53°; landing
             // adds up to 12° and 24°.
-            float thigh = airBlend * Mathf.Lerp(8f, 27f, velocity) + impactCurve * 12f;
-            float knee = airBlend * Mathf.Lerp(17f, 53f, velocity) + impactCurve * 24f;
+            float thigh = airBlend * Mathf.Lerp(8f, 27f, rise) + impactCurve * 12f;
+            float knee = airBlend * Mathf.Lerp(17f, 53f, rise) + impactCurve * 24f;
             BendLeg("bone_0055", "bone_0059", "bone_005A", swingAxis, thigh, knee);
             // The second leg bends slightly less so the two legs are not mirrored exactly.
             BendLeg("bone_005F", "bone_0063", "bone_0064", swingAxis, thigh * 0.85f, knee * 0.9f);

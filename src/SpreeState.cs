@@ -240,10 +240,10 @@ namespace BravaRio
             using (var r = new System.IO.BinaryReader(System.IO.File.OpenRead(path)))
             {
                 if (r.ReadUInt16() != 2 || r.ReadUInt16() != 0) throw new System.IO.InvalidDataException("Animation version");
-                int clips = r.ReadInt32(); animation.fps = r.ReadSingle(); animation.frameCount = r.ReadInt32();
-                if (clips < 1 || clips > 2048 || animation.fps <= 0 || animation.fps > 1000 || animation.frameCount < 1)
+                int boneCount = r.ReadInt32(); animation.fps = r.ReadSingle(); animation.frameCount = r.ReadInt32();
+                if (boneCount < 1 || boneCount > 2048 || animation.fps <= 0 || animation.fps > 1000 || animation.frameCount < 1)
                     throw new System.IO.InvalidDataException("Animation header");
-                for (int c = 0; c < clips; c++)
+                for (int c = 0; c < boneCount; c++)
                 {
                     string bone = r.ReadString(); int count = r.ReadInt32();
                     if (count < 0 || count > 3) throw new System.IO.InvalidDataException("Track count");

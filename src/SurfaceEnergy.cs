@@ -96,12 +96,12 @@ public sealed class SurfaceEnergy : MonoBehaviour {
       redRamp.Apply();
       // Every ramp the energy shield reads, captured once so the originals can be put back
       // by reference after Judge.
-      Shader es = skinMat.shader;
+      Shader shader = skinMat.shader;
       // Only texture properties whose names contain "Ramp" or "Remap" are swapped; other textures
       // keep their values under Judge.
-      for (int p = 0; p < es.GetPropertyCount(); p++) {
-         string prop = es.GetPropertyName(p);
-         if (es.GetPropertyType(p) == ShaderPropertyType.Texture
+      for (int p = 0; p < shader.GetPropertyCount(); p++) {
+         string prop = shader.GetPropertyName(p);
+         if (shader.GetPropertyType(p) == ShaderPropertyType.Texture
                && (prop.Contains("Ramp") || prop.Contains("Remap"))) {
             shieldRamps[prop] = skinMat.GetTexture(prop);
          }

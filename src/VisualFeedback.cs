@@ -234,7 +234,7 @@ public sealed class SpreeGroundSigil : MonoBehaviour
 
 		Vector3 facing = Vector3.ProjectOnPlane(body.inputBank.aimDirection, Vector3.up).normalized;
 		if (facing.sqrMagnitude < .1f) facing = Vector3.forward;
-		Vector3 back = Vector3.Cross(Vector3.up, facing);
+		Vector3 right = Vector3.Cross(Vector3.up, facing);
 		// A 17 by 17 vertex grid gives 16 by 16 quads spread over 4.8 units, so each quad is 0.3
 		// units wide.
 		Vector3[] vertices = new Vector3[17 * 17];
@@ -293,7 +293,7 @@ public sealed class SpreeGroundSigil : MonoBehaviour
 			{
 				int index = z * 17 + x;
 				coordinates[index] = new Vector2(x / 16f, z / 16f);
-				Vector3 point = center + back * ((coordinates[index].x - .5f) * 4.8f) + facing * ((coordinates[index].y - .5f) * 4.8f);
+				Vector3 point = center + right * ((coordinates[index].x - .5f) * 4.8f) + facing * ((coordinates[index].y - .5f) * 4.8f);
 				if (!onWorld) { vertices[index] = point; valid[index] = true; continue; }
 				RaycastHit surfaceHit;
 				// Vertices over steep surfaces (normal.y at most 0.35) or with no hit stay
@@ -316,7 +316,7 @@ public sealed class SpreeGroundSigil : MonoBehaviour
 		for (int i = 0; i < 12; i++)
 		{
 			float angle = i * Mathf.PI / 6f;
-			Vector3 direction = back * Mathf.Cos(angle) + facing * Mathf.Sin(angle);
+			Vector3 direction = right * Mathf.Cos(angle) + facing * Mathf.Sin(angle);
 			Vector3 lateral = Vector3.Cross(Vector3.up, direction);
 			for (int p = 0; p < 5; p++)
 			{

@@ -87,7 +87,7 @@ namespace Obbevan.Tests
             torso.GetPropertyBlock(block);
             Assert.Equal("judge-body-form-0.png", block.GetTexture("_MainTex").name);
 
-            game.Player.SetBuffCount(JudgeSkinReaction.KillGlow.buffIndex, 1);
+            game.Player.SetBuffCount(JudgeSkinReaction.EvolutionStage.buffIndex, 1);
             game.Wait(0.2f);
             Assert.Equal((1, 0), (reaction.TransitionCount, reaction.VisibleNewBands));
             int oldBands = reaction.VisibleOldBands;
@@ -105,7 +105,7 @@ namespace Obbevan.Tests
             game = Host.Run(7);
             reaction = game.Player.GetComponentInChildren<JudgeSkinReaction>();
             game.Hurt(1000);
-            game.Player.SetBuffCount(JudgeSkinReaction.KillGlow.buffIndex, 1);
+            game.Player.SetBuffCount(JudgeSkinReaction.EvolutionStage.buffIndex, 1);
             game.Wait(0.04f);
             Assert.Equal((0, true), (reaction.TransitionCount, reaction.Evolved));
         }

@@ -136,19 +136,19 @@ namespace Obbevan.Tests
                 var player = game.Player;
                 for (int i = 0; i < 2; i++) Hit(player, game.Spawn(new Vector3(i, 0, 5), 10), 50);
                 Hit(player, game.Spawn(new Vector3(0, 0, -5), 10, TeamIndex.Player), 50);
-                Assert.Equal(0, player.GetBuffCount(JudgeSkinReaction.KillGlow));
+                Assert.Equal(0, player.GetBuffCount(JudgeSkinReaction.EvolutionStage));
                 Hit(player, game.Spawn(new Vector3(3, 0, 5), 10), 50);
-                Assert.Equal(1, player.GetBuffCount(JudgeSkinReaction.KillGlow));
+                Assert.Equal(1, player.GetBuffCount(JudgeSkinReaction.EvolutionStage));
 
                 var master = player.master;
                 Object.Destroy(player.gameObject);
                 var respawned = master.SpawnBody(new Vector3(0, 1, 0), Quaternion.identity);
                 game.Wait(0.04f);
-                Assert.Equal(1, respawned.GetBuffCount(JudgeSkinReaction.KillGlow));
+                Assert.Equal(1, respawned.GetBuffCount(JudgeSkinReaction.EvolutionStage));
 
                 game = Host.Run(0);
                 for (int i = 0; i < 3; i++) Hit(game.Player, game.Spawn(new Vector3(i, 0, 5), 10), 50);
-                Assert.Equal(0, game.Player.GetBuffCount(JudgeSkinReaction.KillGlow));
+                Assert.Equal(0, game.Player.GetBuffCount(JudgeSkinReaction.EvolutionStage));
                 Assert.Null(game.Player.master.GetComponent<JudgeEvolutionProgress>());
             }
             finally { Plugin.JudgeStageOneKills.Value = 10; }
