@@ -15,7 +15,7 @@ namespace BravaRio
             // A small tolerance allows a shot that lands exactly on the ready time despite float
             // rounding.
             if (now + 0.00001f < NextReady) return false;
-            NextReady = now + 0.24f / Math.Max(0.1f, attackSpeed);
+            NextReady = now + KiraBurst.ShotInterval / Math.Max(0.1f, attackSpeed);
             return true;
         }
     }
